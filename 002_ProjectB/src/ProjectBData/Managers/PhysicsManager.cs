@@ -1,0 +1,8 @@
+using Microsoft.Xna.Framework;
+
+namespace ProjectB
+{
+    public class PhysicsManager
+    {
+    }
+}

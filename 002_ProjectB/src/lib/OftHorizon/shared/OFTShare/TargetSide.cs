@@ -1,0 +1,11 @@
+namespace ProjectB
+{
+    public enum TargetSide
+    {
+        Front,
+        Right,
+        Back,
+        Left,
+        MAX
+    }
+}
