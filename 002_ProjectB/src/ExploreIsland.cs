@@ -850,7 +850,7 @@ namespace ProjectB
                                         line.Append(".");
                                     }
 
-                                    m_loot.LootCount[(int)PlayerItems.Pages] += MathUtil.Rand(1, 1 + (int)(Level * 0.25f));
+                                    m_loot.LootCount[(int)PlayerItems.Texts] += MathUtil.Rand(1, 1 + (int)(Level * 0.25f));
                                     PlaySoundAtEnv(game, "snd_write", 1.0f);
                                     line = PushLogLine();
                                     line.Append("You create texts on the findings.");

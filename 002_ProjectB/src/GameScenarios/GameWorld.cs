@@ -264,7 +264,7 @@ namespace ProjectB
                 this.m_skySun2.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 5));
 
             this.m_skySun3.Spatial.Scale = new Vector3(glow * (float)MathUtil.Lerp(ft,
-                this.m_skySun2.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 100));
+                this.m_skySun3.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 100));
 
             Vector3 moonPos = moonDir * m_sunDistance * 0.33f;
             Vector3 moonScale = new Vector3(200);

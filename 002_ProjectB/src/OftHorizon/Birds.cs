@@ -126,7 +126,7 @@ namespace ProjectB
                     retarget -= bird.RetargetTime;
                     bird.RetargetTime = MathUtil.Rand(30f, 60f);
                     Vector3 from = default(Vector3);
-                    float rand = MathUtil.Rand();
+                    float rand = MathUtil.Rand(0f, 1f);
                     Vector3 to = default(Vector3);
                     if (!isTown)
                     {

@@ -46,7 +46,7 @@ namespace ProjectB
             m_graphics.PreferredBackBufferHeight = 720;
             m_graphics.PreferredBackBufferWidth = 1280;
             m_graphics.SynchronizeWithVerticalRetrace = synchronize;
-            m_graphics.PreferMultiSampling = true;
+            m_graphics.PreferMultiSampling = false;
             m_graphics.PreferredDepthStencilFormat = DepthFormat.Depth24;
             // Create the AssetDB and main assets.
             m_assetDB = new AssetDB();
@@ -460,7 +460,7 @@ namespace ProjectB
             if (Status == GameStatus.InitializingApplication ||
                 Status == GameStatus.IntializingUnconfirmed)
             {
-                Thread.Sleep(30);
+                Thread.Sleep(1);
             }
         }
 
@@ -764,7 +764,7 @@ namespace ProjectB
                 if (Status == GameStatus.InitializingApplication ||
                     Status == GameStatus.IntializingUnconfirmed)
                 {
-                    Thread.Sleep(30);
+                    Thread.Sleep(1);
                 }
                 m_loadScreen.Draw(this.Renderer, m_runTime);
             }

@@ -113,7 +113,7 @@ namespace ProjectB
             {
                 targetable.Add(buildings[i]);
             }
-            for (int s = 0; s < World.MaxSectors; ++s)
+            for (int s = 0; s < World.SectorLocalCount; ++s)
             {
                 Town town = world.Sectors[s].Town;
                 if (town != null)
@@ -186,7 +186,7 @@ namespace ProjectB
             Vector3 up = Vector3.Transform(Vector3.UnitY,
                 world.WorldCamera.Spatial.World.Rotation);
             world.EnvironmentSystem.Update(envRunTime, world.WorldOffset);
-            world.EnvironmentSystem.UpdateParticles(runTime, world.Particles, world.WorldCamera.Spatial, terrInDirt, Async:false);
+            world.EnvironmentSystem.UpdateParticles(runTime, world.Particles, world.WorldCamera.Spatial, terrInDirt, isIndoors: false);
 
             for (int i = 0; i < world.EnvironmentSystemArr.Length; ++i)
             {
@@ -342,16 +342,15 @@ namespace ProjectB
             public void ThreadAlpha()
             {
                 Thread thisThread = Thread.CurrentThread;
-                thisThread.SetProcessorAffinity(4);
 
                 while (true)
                 {
                     m_wait1Alpha.WaitOne();
                     if (m_eventAlpha != null)
                     {
-                        World.SectionType sectionType = m_world.Map.Map[m_world.CurrentSector.SectorPosition.SectionIdx];
+                        SectionType sectionType = m_world.Map.Map[m_world.CurrentSector.SectorPosition.SectionIdx];
 
-                        m_world.Sea.Update(m_runTime, m_world, m_runTime.GameTicks, sectionType, m_world.WorldOffset, Async: false, LowRes: false);
+                        m_world.Sea.Update(m_runTime, m_world, m_runTime.GameTicks, sectionType, m_world.WorldOffset, updateAll: false, activateThreading: false);
 
                         ManualResetEvent toSignal = m_eventAlpha;
                         m_eventAlpha = null;
@@ -361,8 +360,8 @@ namespace ProjectB
                     m_wait2Alpha.WaitOne();
                     if (m_eventAlpha != null)
                     {
-                        World.SectionType sectionType = m_world.Map.Map[m_world.CurrentSector.SectorPosition.SectionIdx];
-                        m_world.SeaGeometry.UpdateAll(m_runTime, m_game.AssetDB, m_world, m_world.Sea, Async: false);
+                        SectionType sectionType = m_world.Map.Map[m_world.CurrentSector.SectorPosition.SectionIdx];
+                        m_world.SeaGeometry.UpdateAll(m_runTime, m_game.AssetDB, m_world, m_world.Sea, activateThreading: false);
 
                         ManualResetEvent toSignal = m_eventAlpha;
                         m_eventAlpha = null;
@@ -373,7 +372,6 @@ namespace ProjectB
             public void ThreadBeta()
             {
                 Thread thisThread = Thread.CurrentThread;
-                thisThread.SetProcessorAffinity(3);
 
                 while (true)
                 {
@@ -392,7 +390,7 @@ namespace ProjectB
                     {
                         m_world.ParticleGeo.Update(m_runTime, m_world.WorldCamera, m_world.Particles, Async: false);
                         m_world.Cloth.Update(m_runTime, m_world.WorldCamera.Spatial,
-                            m_world.EnvironmentSystem.Wind, 0.25f, Async: false);
+                            m_world.EnvironmentSystem.Wind, 0.25f, activateThreading: false);
 
                         ManualResetEvent toSignal = m_eventBeta;
                         m_eventBeta = null;
@@ -403,7 +401,6 @@ namespace ProjectB
             public void ThreadGamma()
             {
                 Thread thisThread = Thread.CurrentThread;
-                thisThread.SetProcessorAffinity(1);
 
                 while (true)
                 {

@@ -286,7 +286,7 @@ namespace ProjectB
 								        for (int k = 0; k < instanceShip.NestCount; ++k)
 								        {
 									        var nestType = instanceShip.NestTypes[k];
-									        if (nestType==NestType.Bombard||nestType==NestType.Cannon||nestType==NestType.None)
+									        if (nestType==NestType.Bombard||nestType==NestType.Cannon)
 									        {
 										        instanceShip.NestTimeSinceFire[k] += 0.5f;
 									        }

@@ -1154,8 +1154,8 @@ namespace ProjectB
                 if (Game.Controller.Scroll(ActionIn.SelectLeft) ||
                     Game.Controller.Scroll(ActionIn.SelectRight))
                 {
-                    int next = (faction == Faction.Alpha) ? (int)Faction.Beta : (int)Faction.Alpha;
-                    faction = (Faction)next;
+                    int nextFaction = (faction == Faction.Alpha) ? (int)Faction.Beta : (int)Faction.Alpha;
+                    faction = (Faction)nextFaction;
                     m_characterFaction = faction;
                 }
 

@@ -177,7 +177,7 @@ namespace ProjectB
                         Building building = town.TargetBuildings[bIdx];
                         if (building.KnockedOut == false && building.DisabledWeapons == false && building.ShotReady)
                         {
-                            NestType towNestType = MathUtil.Rand() ? NestType.Cannon : NestType.Howitzer;
+                            NestType towNestType = MathUtil.Rand() ? NestType.Cannon : NestType.Bombard;
                             Vector3 distance = building.Location.RelativePositionWrap(playerI.Location);
                             float distanceLength = distance.Length();
                             if (SpellProcessor.InRange(towNestType, distanceLength) && playerI.Ship.CapsizePercent < 0.25f)

@@ -266,6 +266,7 @@ namespace ProjectB
                     this.Towns[this.WorldOffset.SectionIdx]);
             }
 
+            Generated = true;
             GC.Collect();
         }
 

@@ -14,8 +14,8 @@ namespace ProjectB
             float foilageJitter = foilageSpacing * 0.5f;
             float treeSpacing = 45f;
 
-            Vector2 foilageGridStart = new Vector2(-SectionManager.SectionDimenY * 0.5f, -SectionManager.SectionDimenY * 0.5f);
-            Vector2 foilageGridEnd = new Vector2(SectionManager.SectionDimenX * 0.5f, SectionManager.SectionDimenY * 0.5f);
+            Vector2 foilageGridStart = new Vector2(-WorldLocation.SectionWidth * 0.5f, -WorldLocation.SectionWidth * 0.5f);
+            Vector2 foilageGridEnd = new Vector2(WorldLocation.SectionWidth * 0.5f, WorldLocation.SectionWidth * 0.5f);
 
             float noiseScale = 1f / (foilageGridStart.Length() + 1f);
 

@@ -162,7 +162,7 @@ namespace ProjectB
             public bool TalkSuccess;
             public CrewHire(List<string> curNames, int seed)
             {
-                Crew = CrewMember.GenerateRandom(seed, curNames);
+                Crew = CrewMember.GenerateRandom(seed, curNames, 5, 5);
                 Initialized = true;
                 Hired = false;
                 TalkSuccess = false;
@@ -238,7 +238,7 @@ namespace ProjectB
             m_paperRuffleSnd = game.Strings.Add("snd_paper");
             m_writeSnd = game.Strings.Add("snd_paper");
 
-            FontGroup textFont = GameScenario.Palette.Font;
+            FontGroup textFont = Palette.Font;
 
             for (int i = 0; i < (int)Modes.MAX; i++)
             {
@@ -282,7 +282,7 @@ namespace ProjectB
                 text.Alignment = ScreenText.Justification.Center;
                 text.Scale = new Vector2(1.0f, 0.6f) * origText.Scale;
                 text.Position = origText.Position + new Vector2(0.0f, origText.Scale.Y * 0.75f);
-                text.Tint = GameScenario.Palette.Description;
+                text.Tint = Palette.Description;
                 m_screenText[(int)Modes.Select].Add(text);
             }
             text.Parent = InnerWindow;
@@ -302,7 +302,7 @@ namespace ProjectB
                 text.Alignment = ScreenText.Justification.Center;
                 text.Scale = new Vector2(1.0f, 0.6f) * origText.Scale;
                 text.Position = origText.Position + new Vector2(0.0f, origText.Scale.Y * 0.75f);
-                text.Tint = GameScenario.Palette.Description;
+                text.Tint = Palette.Description;
                 m_screenText[(int)Modes.Select].Add(text);
             }
             text.Parent = InnerWindow;
@@ -620,7 +620,7 @@ namespace ProjectB
                 m_modeSelect = PlazaScreen.Modes.CrewFind;
             }
 
-            Color textColor = GameScenario.Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
+            Color textColor = Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
             Vector2 academyDirPos = new Vector2(0.3f, 0.12f);
 
             Vector2 academyPos = academyDirPos;
@@ -640,25 +640,25 @@ namespace ProjectB
             switch (m_modeSelect)
             {
                 case PlazaScreen.Modes.Select:
-                    m_selectAcademy.Tint = GameScenario.Palette.Inactive;
-                    m_selectCrew.Tint = GameScenario.Palette.Inactive;
+                    m_selectAcademy.Tint = Palette.Inactive;
+                    m_selectCrew.Tint = Palette.Inactive;
                     m_cursor.SetNormal(new Vector2(0.5f, 0.8f), Cursor.CursorType.Look);
                     break;
 
                 case PlazaScreen.Modes.Academy:
                     academyPos *= 1.2f;
-                    m_selectCrew.Tint = GameScenario.Palette.Inactive;
+                    m_selectCrew.Tint = Palette.Inactive;
                     m_cursor.SetNormal(m_selectAcademy.Position, Cursor.CursorType.Look);
                     if (!sameFaction)
                     {
                         m_selectAcademyDesc.Text.Append("This academy is closed to outsiders.");
                         select = false;
-                        m_selectAcademy.Tint = GameScenario.Palette.Disabled;
+                        m_selectAcademy.Tint = Palette.Disabled;
                     }
                     else if (!night)
                     {
                         m_selectAcademyDesc.Text.Append("The academy is open during the day.");
-                        m_selectAcademy.Tint = GameScenario.Palette.Disabled;
+                        m_selectAcademy.Tint = Palette.Disabled;
                         select = false;
                     }
                     else
@@ -670,7 +670,7 @@ namespace ProjectB
 
                 case PlazaScreen.Modes.CrewFind:
                     crewPos *= 1.2f;
-                    m_selectAcademy.Tint = GameScenario.Palette.Inactive;
+                    m_selectAcademy.Tint = Palette.Inactive;
                     m_cursor.SetNormal(m_selectCrew.Position, Cursor.CursorType.Look);
                     m_selectCrew.Tint = textColor;
                     m_selectCrewDesc.Text.Append("Socialize and rest.");
@@ -707,10 +707,10 @@ namespace ProjectB
             SpellCaster playerCaster = player.Character.SpellCaster;
             bool spellLearned = m_spellSelected < playerCaster.SpellsKnown.Count;
 
-            Color textColor = GameScenario.Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
+            Color textColor = Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
             Color textHighlight = new Color(textColor.B, textColor.G, textColor.R, textColor.A);
             Color textColorFaded = textColor;
-            Color textColorUnknown = GameScenario.Palette.Inactive;
+            Color textColorUnknown = Palette.Inactive;
             Color textColorUnknownFaded = new Color(textColorUnknown.B, textColorUnknown.G, textColorUnknown.R, textColorUnknown.A);
 
             int check = m_spellSelected;
@@ -747,7 +747,7 @@ namespace ProjectB
                 {
                     m_spellList[section].Scale = Vector2.Lerp(m_spellList[section].Scale, SpellListTextScale, timeScale);
                     m_spellList[section].Tint = textColorUnknownFaded;
-                    m_spellListIcon[section].Tint = new Color(255, 255, 255, textColorUnknownFaded.A);
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)textColorUnknownFaded.A);
                 }
                 else
                 {
@@ -756,7 +756,7 @@ namespace ProjectB
                     cursorPos = m_spellListIcon[section].Position;
                     m_spellList[section].Scale = Vector2.Lerp(m_spellList[section].Scale, selectedTextScale, timeScale);
                     m_spellList[section].Tint = textHighlight;
-                    m_spellListIcon[section].Tint = new Color(255, 255, 255, textColor.A);
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)textColor.A);
                 }
                 ++pos;
             }
@@ -777,7 +777,7 @@ namespace ProjectB
                 {
                     m_spellList[section].Scale = Vector2.Lerp(m_spellList[section].Scale, SpellListTextScale, timeScale);
                     m_spellList[section].Tint = textColorUnknown;
-                    m_spellListIcon[section].Tint = new Color(255, 255, 255, textColorUnknown.A);
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)textColorUnknown.A);
                 }
                 else
                 {
@@ -785,7 +785,7 @@ namespace ProjectB
                     cursorPos = m_spellListIcon[section].Position;
                     m_spellList[section].Scale = Vector2.Lerp(m_spellList[section].Scale, selectedTextScale, timeScale);
                     m_spellList[section].Tint = textColorFaded;
-                    m_spellListIcon[section].Tint = new Color(255, 255, 255, textColorFaded.A);
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)textColorFaded.A);
                 }
                 ++pos;
             }
@@ -928,11 +928,11 @@ namespace ProjectB
             m_spellPurchaseConfirm.Text.Length = 0;
             m_spellPurchaseCredit.Text.Length = 0;
             m_spellPurchasePrice.Text.Length = 0;
-            m_spellPurchaseCredit.Tint = GameScenario.Palette.Description;
-            m_spellPurchasePrice.Tint = GameScenario.Palette.Description;
-            Color knowColor = GameScenario.Palette.Description;
+            m_spellPurchaseCredit.Tint = Palette.Description;
+            m_spellPurchasePrice.Tint = Palette.Description;
+            Color knowColor = Palette.Description;
             m_spellDescriptionKnown.Tint = knowColor;
-            m_spellDescriptionName.Tint = GameScenario.Palette.Title;
+            m_spellDescriptionName.Tint = Palette.Title;
             m_spellDescription.Tint = knowColor;
             if (m_spellMode == SpellMode.SelectSpell || m_spellMode == SpellMode.SpellPurchase)
             {
@@ -989,31 +989,31 @@ namespace ProjectB
 
                     if (spellSkillsAvail == 0 && !player.Character.CreditValid(spellCost))
                     {
-                        m_spellPurchaseConfirm.Tint = GameScenario.Palette.Disabled;
+                        m_spellPurchaseConfirm.Tint = Palette.Disabled;
 
                         m_spellPurchaseConfirm.Text.Append("Not enough skill or credits!");
                     }
                     else if (!player.Character.CreditValid(spellCost))
                     {
-                        m_spellPurchaseConfirm.Tint = GameScenario.Palette.Disabled;
+                        m_spellPurchaseConfirm.Tint = Palette.Disabled;
 
                         m_spellPurchaseConfirm.Text.Append("Not enough credits...");
                     }
                     else if (spellSkillsAvail == 0)
                     {
-                        m_spellPurchaseConfirm.Tint = GameScenario.Palette.Disabled;
+                        m_spellPurchaseConfirm.Tint = Palette.Disabled;
 
                         m_spellPurchaseConfirm.Text.Append("Not enough skill...");
                     }
                     else if (m_spellMode == SpellMode.SpellPurchase)
                     {
-                        m_spellPurchaseConfirm.Tint = GameScenario.Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
+                        m_spellPurchaseConfirm.Tint = Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
 
                         m_spellPurchaseConfirm.Text.Append("Attend course?");
                     }
                     else
                     {
-                        m_spellPurchaseConfirm.Tint = GameScenario.Palette.Inactive;
+                        m_spellPurchaseConfirm.Tint = Palette.Inactive;
                         m_spellPurchaseConfirm.Text.Append("Ready for training...");
                     }
                 }
@@ -1340,15 +1340,15 @@ namespace ProjectB
                 }
             }
 
-            Color selectColor = GameScenario.Palette.SelectColor(selecting);
+            Color selectColor = Palette.SelectColor(selecting);
 
             m_tradeCrewStatText.Text.Length = 0;
             m_tradeCrewStatNameText.Text.Length = 0;
 
             m_tradeCrewName.Text.Length = 0;
             m_tradeCrewGold.Text.Length = 0;
-            m_tradeCrewStatNameText.Tint = GameScenario.Palette.Description;
-            m_tradeCrewStatText.Tint = GameScenario.Palette.Description;
+            m_tradeCrewStatNameText.Tint = Palette.Description;
+            m_tradeCrewStatText.Tint = Palette.Description;
             m_tradeCrewHireConfirmText.Text.Length = 0;
             m_tradeCrewLikes.Text.Length = 0;
             m_tradeCrewDislikes.Text.Length = 0;
@@ -1356,7 +1356,7 @@ namespace ProjectB
             m_crewTitle.Text.Length = 0;
             Vector2 cursorPos = Vector2.Zero;
 
-            Color activeColor = GameScenario.Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
+            Color activeColor = Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
 
             if (m_crewMode != CrewMode.Find)
             {
@@ -1374,7 +1374,7 @@ namespace ProjectB
                 m_drinkAreaText.Cull = false;
                 for (int i = 0; i < (int)CrewAreas.MAX; ++i)
                 {
-                    Color color = GameScenario.Palette.Inactive;
+                    Color color = Palette.Inactive;
                     if (i == m_crewSelectedArea && !m_drinkSelect)
                     {
                         color = activeColor;
@@ -1390,7 +1390,7 @@ namespace ProjectB
                 }
                 else
                 {
-                    m_drinkAreaText.Tint = GameScenario.Palette.Inactive;
+                    m_drinkAreaText.Tint = Palette.Inactive;
                     cursorPos = m_crewAreasText[m_crewSelectedArea].Position;
                 }
 
@@ -1576,7 +1576,7 @@ namespace ProjectB
                             m_tradeCrewName.Tint = Palette.Title;
                             m_tradeCrewGold.Text.Append(hireCost);
                             m_tradeCrewGold.Text.Append("c");
-                            m_tradeCrewGold.Tint = GameScenario.Palette.Description;
+                            m_tradeCrewGold.Tint = Palette.Description;
                             m_tradeCrewLikes.Text.Append("Likes: ");
                             m_tradeCrewLikes.Text.Append(selectedHire.Crew.BestSkill().ToString());
                             m_tradeCrewDislikes.Text.Append("Dislikes: ");
@@ -1608,8 +1608,8 @@ namespace ProjectB
                             m_tradeCrewLikes.ApplyMinimumLines(2);
                             m_tradeCrewDislikes.ApplyWordWrap(70, true);
                             m_tradeCrewDislikes.ApplyMinimumLines(2);
-                            m_tradeCrewLikes.Tint = GameScenario.Palette.Description;
-                            m_tradeCrewDislikes.Tint = GameScenario.Palette.Description;
+                            m_tradeCrewLikes.Tint = Palette.Description;
+                            m_tradeCrewDislikes.Tint = Palette.Description;
                         }
 
                         cursorPos = m_tradeCrewHireConfirmText.WorldPosition;

@@ -168,7 +168,7 @@ namespace ProjectB
             List<SectionType> sections          = map.Map;
             bool[] revealed                     = map.Revealed;
             int mapCount                        = sections.Count;
-            int baseSection                     = (Faction == Faction.Faction1) ? map.Faction1Base : map.Faction2Base;
+            int baseSection                     = (Faction == Faction.Alpha) ? map.Faction1Base : map.Faction2Base;
             WorldLocation nearestFriendly       = new WorldLocation(baseSection, Vector3.Zero);
             float distSquaredToBest             = WorldLocation.WorldDiameter * WorldLocation.WorldDiameter;
             for (int mapIdx = 0; mapIdx < mapCount; mapIdx++)
@@ -212,7 +212,7 @@ namespace ProjectB
                     Vector3 portLocation        = destination.PositionInSection;
                     portLocation.Z              = 0; //ignore the weirdness associated wiht Dock not at 0 height.
 
-                    if (building.SpecificBuilding == BuildingSubTypes.Warf)
+                    if (building.SpecificBuilding == SpecificBuildings.Dock_Capital)
                         portLocation           += portRight * MathUtil.Rand(25, 45) * MathUtil.RandSign() + portForward * 35;
                     else 
                         portLocation           += portRight * MathUtil.Rand(-8f, 8f) + portForward * 35;
@@ -406,7 +406,7 @@ namespace ProjectB
 
                 if (Ship.CapsizePercent > 1) //disabled and finished sinking. time to reset respawn mechanics. kill spell module now reset.
                 {
-                    game.Scenarios.FadeIn(new Vector4(0, 0, 0, 1));
+                    game.Scenarios.FadeIn(new Vector4(0, 0, 0, 1), false);
                     WorldUpdate.RespawnAtPort(game, world, null);
                 }
 
@@ -509,7 +509,7 @@ namespace ProjectB
 
         public bool LootValidChange(PlayerItems item, int change)
         {
-            if (item >= PlayerItems.ShipsAfterSection)
+            if (item >= PlayerItems.Cannon)
                 return Character.LootValidChange(item, change);
             else
                 return Ship.LootShipValidChange(item, change);
@@ -529,7 +529,7 @@ namespace ProjectB
         {
             if (LootValidChange(item, change))
             {
-                if (item >= PlayerItems.ShipsAfterSection)
+                if (item >= PlayerItems.Cannon)
                     Character.LootBank(item, change);
                 else
                     Ship.LootShip(item, change);
@@ -571,7 +571,7 @@ namespace ProjectB
                 int divisor         = MathUtil.Max(1, TargetTags.Count) + m_timesLooted;
 
                 int bonusXP         = 0;            
-                for (int i = 0; i < (int)PlayerItems.ShipsAfterSection; ++i)
+                for (int i = 0; i < (int)PlayerItems.Cannon; ++i)
                 {
                     int loot        = lootDrop.LootCount[i] / divisor;
                     if (!self) bonusXP  += MathUtil.Rand(0, Character.CurrentLevel / 6 + 1);

@@ -103,6 +103,7 @@ namespace ProjectB
         Atakebune,
         Galleon,
         Nanban,
+        Dinghy, Catapult, Fish, Bomb,
     }
 
     public enum ShipStance
@@ -120,6 +121,7 @@ namespace ProjectB
         Looting,
         CapSized,
         Disabled,
+        Idle = Normal, Flight = Normal,
     }
 
     public enum SpecificBuildings

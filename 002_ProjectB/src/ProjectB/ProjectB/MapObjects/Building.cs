@@ -95,7 +95,7 @@ namespace ProjectB
         public bool DisabledWeapons { get; set; }
         public float HitChance(NestType nestType)
         {
-            float hitChanceAdjust = (nestType == NestType.Infantry) ? AccuracyRifleScaleModifier : AccuracyCannonScaleModifier;
+            float hitChanceAdjust = (nestType == NestType.InfantryNest) ? AccuracyRifleScaleModifier : AccuracyCannonScaleModifier;
             return 1f + hitChanceAdjust;
         }
        

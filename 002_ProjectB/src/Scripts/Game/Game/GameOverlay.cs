@@ -1479,7 +1479,7 @@ namespace ProjectB
                     m_spellDescription.Text.Append("May target enemies at ");
                     m_spellDescription.Text.Append(selectedSpell.Range); m_spellDescription.Text.Append("m ");
                 }
-                if (selectedSpell.Targets == TargetableGroup.None)
+                if (selectedSpell.Targets == TargetableGroup.Self)
                 {
                     m_spellDescription.Text.Append("May target  crew ");
                 }

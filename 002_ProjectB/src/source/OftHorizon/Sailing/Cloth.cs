@@ -50,7 +50,7 @@ namespace ProjectB {
         public Vector3[] AnchorPoints = new Vector3[MaxAnchors];
 
         public int m_cameraDistance = MaxDist;
-        public float InitialWindOffset = MathUtil.Rand(0, Pi.TwoPi);
+        public float InitialWindOffset = MathUtil.Rand(0, MathUtil.TwoPi);
 
         public Cloth(ClothType clothType, Handle<Material> mat, BufferFactory bufferFactory)
         {

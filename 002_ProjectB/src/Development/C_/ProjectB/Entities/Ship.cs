@@ -1306,7 +1306,7 @@ namespace ProjectB
 			Town town = sector.Town;
 			if (town != null && town.TownSize > 0)
 			{
-			    Building blockOwned = town.GetOwnedBuilding(Instance.PublicID, BuildingTypes.Castle);
+			    Building blockOwned = null;
 			    if (blockOwned != null)
 			    {
 				    Vector3 bDist = localPos - blockOwned.Prop.Spatial.Position;

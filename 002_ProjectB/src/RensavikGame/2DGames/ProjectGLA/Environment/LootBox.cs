@@ -6,6 +6,7 @@ namespace ProjectB
     public struct LootBox
     {
         private const int BagSlots = 8;
+        public const int NumLootTypes = BagSlots;
 
         public WorldLocation Location;
         public int[] LootCount;

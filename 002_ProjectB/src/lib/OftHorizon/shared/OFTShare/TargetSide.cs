@@ -6,6 +6,7 @@ namespace ProjectB
         Right,
         Back,
         Left,
-        MAX
+        MAX,
+        Bow = Front, Stern = Back, Count = MAX
     }
 }

@@ -1072,7 +1072,7 @@ namespace ProjectB
                     if (Game.Controller.Scroll(ActionIn.SelectRight))
                     {
                         NestType newNestType = m_nestTypeSelected + 1;
-                        if (newNestType >= NestType.NestTypes)
+                        if (newNestType >= NestType.MAX)
                             newNestType = 0;
                         m_nestTypeSelected = newNestType;
                     }
