@@ -49,8 +49,8 @@ namespace ProjectB
                 // 1
                 new Button[][]
                 {
-                    new Button[] { Button.A },
-                    new Button[] { Button.B }
+                    new Button[] { Button.LeftShoulder },
+                    new Button[] { Button.RightShoulder }
                 },
                 // 2
                 new Button[][]
@@ -75,12 +75,12 @@ namespace ProjectB
                 // 6
                 new Button[][]
                 {
-                    new Button[] { Button.DPadUp }
+                    new Button[] { Button.A }
                 },
                 // 7
                 new Button[][]
                 {
-                    new Button[] { Button.DPadDown }
+                    new Button[] { Button.B }
                 },
                 // 8
                 new Button[][]
@@ -148,13 +148,13 @@ namespace ProjectB
                 // 20
                 new Button[][]
                 {
-                    new Button[] { Button.A },
+                    new Button[] { Button.LeftShoulder },
                     new Button[] { Button.X }
                 },
                 // 21
                 new Button[][]
                 {
-                    new Button[] { Button.B },
+                    new Button[] { Button.RightShoulder },
                     new Button[] { Button.Y }
                 },
                 // 22
@@ -173,14 +173,14 @@ namespace ProjectB
                 // 24
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardDown },
-                    new Button[] { Button.Down }
+                    new Button[] { Button.KeyboardUp },
+                    new Button[] { Button.Up }
                 },
                 // 25
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardUp },
-                    new Button[] { Button.Up }
+                    new Button[] { Button.KeyboardDown },
+                    new Button[] { Button.Down }
                 },
                 // 26
                 new Button[][]
@@ -197,57 +197,57 @@ namespace ProjectB
                 // 28
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardDown, Button.KeyboardLeft },
-                    new Button[] { Button.Down, Button.Left }
-                },
-                // 29
-                new Button[][]
-                {
-                    new Button[] { Button.KeyboardDown, Button.KeyboardRight },
-                    new Button[] { Button.Down, Button.Right }
-                },
-                // 30
-                new Button[][]
-                {
                     new Button[] { Button.KeyboardUp, Button.KeyboardLeft },
                     new Button[] { Button.Up, Button.Left }
                 },
-                // 31
+                // 29
                 new Button[][]
                 {
                     new Button[] { Button.KeyboardUp, Button.KeyboardRight },
                     new Button[] { Button.Up, Button.Right }
                 },
+                // 30
+                new Button[][]
+                {
+                    new Button[] { Button.KeyboardDown, Button.KeyboardLeft },
+                    new Button[] { Button.Down, Button.Left }
+                },
+                // 31
+                new Button[][]
+                {
+                    new Button[] { Button.KeyboardDown, Button.KeyboardRight },
+                    new Button[] { Button.Down, Button.Right }
+                },
                 // 32
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardDown },
+                    new Button[] { Button.KeyboardUp },
                     new Button[] { Button.KeyboardLeft },
-                    new Button[] { Button.Down },
+                    new Button[] { Button.Up },
                     new Button[] { Button.Left }
                 },
                 // 33
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardDown },
+                    new Button[] { Button.KeyboardUp },
                     new Button[] { Button.KeyboardRight },
-                    new Button[] { Button.Down },
+                    new Button[] { Button.Up },
                     new Button[] { Button.Right }
                 },
                 // 34
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardUp },
+                    new Button[] { Button.KeyboardDown },
                     new Button[] { Button.KeyboardLeft },
-                    new Button[] { Button.Up },
+                    new Button[] { Button.Down },
                     new Button[] { Button.Left }
                 },
                 // 35
                 new Button[][]
                 {
-                    new Button[] { Button.KeyboardUp },
+                    new Button[] { Button.KeyboardDown },
                     new Button[] { Button.KeyboardRight },
-                    new Button[] { Button.Up },
+                    new Button[] { Button.Down },
                     new Button[] { Button.Right }
                 },
                 // 36
