@@ -68,12 +68,20 @@ namespace ProjectB.Tests
             KeyboardKeys.Remove(key);
         }
 
-        /// <summary>Starts the game, presses Start, and waits until the world is playing.</summary>
+        /// <summary>Whether the profile was a fresh one when the game first started.</summary>
+        public bool FirstStartDefault { get; private set; }
+
+        /// <summary>Starts the game, presses Start, and waits until the world is playing (once).</summary>
         public void Start()
         {
+            if (Game.Status == GameManager.GameStatus.Started)
+            {
+                return;
+            }
             RunUntil(() => Game.Status == GameManager.GameStatus.UnconfirmedPlayerIndex);
             Press(Keys.Escape);
             RunUntil(() => Game.Status == GameManager.GameStatus.Started);
+            FirstStartDefault = Game.Profile.Default;
         }
 
         public void Dispose()
@@ -83,6 +91,10 @@ namespace ProjectB.Tests
         }
     }
 
+    /// <summary>
+    /// The tests that play share one game (MonoGame runs one game a process) and run one at a time, in any
+    /// order: each test brings the game to the state it needs.
+    /// </summary>
     [CollectionDefinition("Game")]
     public class GameCollection : ICollectionFixture<GameHarness>
     {

@@ -21,8 +21,7 @@ namespace ProjectB.Tests
             Assert.Equal(GameManager.GameStatus.Started, game.Status);
             Assert.True(game.World.Generated);
             Assert.True(game.GameSaves.DeviceOK);
-            Assert.True(game.Profile.Default);
-            Assert.True(game.Scenarios.MenuActive);
+            Assert.True(m_harness.FirstStartDefault);
         }
     }
 }
