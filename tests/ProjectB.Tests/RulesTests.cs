@@ -222,5 +222,65 @@ namespace ProjectB.Tests
             Assert.Equal(250f, side.Repair(400f), 3);
             Assert.Equal(1f, side.HealthPercent, 3);
         }
+
+        [Fact]
+        public void NewCaptainHasACatamaranCrewedNestByNestWithUniqueNames()
+        {
+            Character captain = new Character(Guild.Explorer, "Ada", Faction.Alpha);
+
+            ShipSpec ship = Assert.Single(captain.Ships);
+            Assert.Equal(ShipClass.Catamaran, ship.Class);
+            Assert.Equal(ship.NestCount, captain.CrewCount);
+            Assert.Equal(Enumerable.Range(0, ship.NestCount), ship.CrewMemberID);
+            Assert.Equal(captain.CrewCount, captain.CrewNames.Distinct().Count());
+            Assert.True(captain.HeroExists(Character.CrewPositions.Doctor));
+        }
+
+        [Fact]
+        public void CaptainKeepsAtMostEightShipsAndOneHeroPerCrewMember()
+        {
+            Character captain = new Character(Guild.Explorer, "Ada", Faction.Alpha);
+            for (int i = 0; i < 10; i++)
+            {
+                captain.AddShip(ShipSpec.CreateShip(ShipClass.Galleon, null));
+            }
+
+            Assert.True(captain.SetHero(Character.CrewPositions.Doctor, 0));
+            Assert.False(captain.SetHero(Character.CrewPositions.First, captain.CrewCount));
+
+            Assert.Equal(Character.MaxShips, captain.Ships.Count);
+            Assert.False(captain.HeroExists(Character.CrewPositions.First));
+            Assert.Equal(0, captain.HeroMemberID[(int)Character.CrewPositions.Doctor]);
+        }
+
+        [Fact]
+        public void NestUpgradeTakesItsGunFromTheBankAndReturnsTheOldOne()
+        {
+            Character captain = new Character(Guild.Marauder, "Ada", Faction.Alpha);
+            ShipSpec ship = captain.Ships[0];
+            captain.LootBank(PlayerItems.Armor, 1);
+
+            captain.SetNestType(ship, NestType.Armor, 3);
+            captain.SetNestType(ship, NestType.Bombard, 0);
+
+            Assert.Equal(NestType.Armor, ship.NestTypes[3]);
+            Assert.Equal(1, captain.LootBank(PlayerItems.Cannon));
+            Assert.Equal(0, captain.LootBank(PlayerItems.Armor));
+            Assert.Equal(NestType.InfantryNest, ship.NestTypes[0]);
+        }
+
+        [Fact]
+        public void BiggerShipsCarryMoreGunsAndCargoAndCostMore()
+        {
+            ShipSpec[] ships = new[] { ShipClass.Catamaran, ShipClass.Frigate, ShipClass.Galleon }
+                .Select(c => ShipSpec.CreateShip(c, null)).ToArray();
+            int[] prices = ships.Select(s => ShipSpec.ShipPrices[(int)s.Class]).ToArray();
+
+            Assert.Equal(new[] { 4, 6, 8 }, ships.Select(s => s.NestCount));
+            Assert.True(prices[0] < prices[1] && prices[1] < prices[2]);
+            Assert.True(ShipSpec.ShipCargoCapacity[(int)ShipClass.Catamaran] < ShipSpec.ShipCargoCapacity[(int)ShipClass.Galleon]);
+            Character merchant = new Character(Guild.Merchant, "Ada", Faction.Alpha);
+            Assert.True(GameValues.TradePrice(prices[0], merchant.CaptainTradeBonus) < prices[0]);
+        }
     }
 }

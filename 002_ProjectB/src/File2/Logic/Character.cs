@@ -443,6 +443,8 @@ namespace ProjectB
 
                 bw.Write((int)Faction);
 
+                bw.Write((int)CharClass.CharClass);
+
                 bw.Write(CurrentLevel);
 
                 bw.Write(Experience);
@@ -497,6 +499,8 @@ namespace ProjectB
                 Created = new DateTime(br.ReadInt64());
 
                 this.Faction = (Faction)br.ReadInt32();
+
+                CharClass = CharacterClass.CreateClass((Guild)br.ReadInt32());
 
                 CurrentLevel = br.ReadInt32();
 
