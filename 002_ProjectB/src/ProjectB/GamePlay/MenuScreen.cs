@@ -1022,6 +1022,7 @@ namespace ProjectB
                         else
                         {
                             Game.Profile.CharData.RemoveAt(m_characterSelected);
+                            Game.Profile.LastLoadedCharacter = Game.Profile.CharData.IndexOf(current);
                         }
                     }
                     else
