@@ -62,9 +62,9 @@ namespace ProjectB
                     bool generateTown = town.IsTown();
                     if (generateTown)
                     {
-                        town.GeneratePosition(seed, terrain);
                         if (!terrain.GeneratedTownModified)
                         {
+                            town.GeneratePosition(seed, terrain);
                             Vector3 townUp = Vector3.Transform(Vector3.UnitY, town.TownRot);
                             terrain.IslandTownModify(loc.SectionPosInSectionUnits, seed, town.TownPos, townUp, town.BaseTown ? 200f : 150f, 2.5f);
                         }

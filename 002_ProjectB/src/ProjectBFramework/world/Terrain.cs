@@ -126,10 +126,11 @@ namespace ProjectB
                     {
                         continue;
                     }
-                    float w = MathUtil.SmoothStep(1f - dist / radius);
+                    // flat over the inner half; the plateau reaches a cell diagonal seaward so no cell inland straddles the basin
+                    float w = MathUtil.SmoothStep(MathUtil.Saturate(2f * (1f - dist / radius)));
                     int k = i + j * GridWidth;
                     float h = heights[k];
-                    float target = dx * townDir.X + dy * townDir.Y <= 0f ? height : Math.Min(h, -8f);
+                    float target = dx * townDir.X + dy * townDir.Y <= 1.5f * CellSize ? height : Math.Min(h, -8f);
                     heights[k] = MathHelper.Lerp(h, target, w);
                 }
             }
