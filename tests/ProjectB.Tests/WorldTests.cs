@@ -82,20 +82,20 @@ namespace ProjectB.Tests
             Guide.IsTrialMode = false;
             try
             {
-                // open water off the home island's far side, bow to the island
+                // open water off the home island's far side from its town, bow to the island
                 Town town = world.Towns[world.Player.Location.SectionIdx];
                 Terrain terrain = world.Terrains[town.Location.SectionIdx];
-                Vector3 inland = town.TownDir;
+                Vector3 bow = town.TownDir; // seaward at the town, so landward from the far side
                 WorldLocation start = town.Location;
-                start.PositionInSection = inland * 440f;
-                world.Player.Respawn(start, -inland);
+                start.PositionInSection = -bow * 440f;
+                world.Player.Respawn(start, bow);
                 m_harness.Frames(5);
 
                 Vector3 from = world.Player.Location.PositionInSection;
                 HoldGame(Keys.W, 2f);
                 WaitGame(8f);
                 Vector3 moved = world.Player.Location.PositionInSection - from;
-                Assert.True(Vector3.Dot(moved, -inland) > 5f, "sailed " + moved);
+                Assert.True(Vector3.Dot(moved, bow) > 5f, "sailed " + moved);
 
                 Vector3 heading = ship.Spatial.Forward;
                 HoldGame(Keys.D, 3f);
@@ -107,8 +107,10 @@ namespace ProjectB.Tests
                 WaitGame(90f);
                 Vector3 end = world.Player.Location.PositionInSection;
                 Assert.True(end.Length() < 400f, "reached the island " + end);
-                Assert.True(terrain.GetSmoothHeight(end) < 1f, "stopped at the shore " + end + " h " + terrain.GetSmoothHeight(end));
-                Assert.True(world.Player.Location.PositionInSection.Z < 3f);
+                WaitGame(5f);
+                Vector3 later = world.Player.Location.PositionInSection;
+                Assert.True(later.Length() > end.Length() - 3f && terrain.GetSmoothHeight(later) < 1f,
+                    "stopped at the shore " + end + " -> " + later + " h " + terrain.GetSmoothHeight(later));
             }
             finally
             {
