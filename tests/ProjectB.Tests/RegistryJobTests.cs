@@ -58,6 +58,9 @@ namespace ProjectB.Tests
             GameManager game = harness.Game;
             if (!game.Profile.Default)
             {
+                // Back out of whatever another test left open (menu, town, chat).
+                PressUntil(harness, () => !game.Scenarios.MenuActive && !game.Scenarios.QuestActive &&
+                    !game.Scenarios.ChatActive, Keys.Back);
                 return;
             }
             LetTheLessonSpeak(harness);
