@@ -1149,6 +1149,10 @@ namespace ProjectB
                     }
 
                     shipSelectMode = MathUtil.Clamp(shipSelectMode, (int)ShipSelectMode.ShipName, (int)ShipSelectMode.ShipDeploy);
+                    if (CurrentShipSelectMode != ShipSelectMode.ShipSelection && Game.Controller.Scroll(ActionIn.SelectRight))
+                    {
+                        shipSelectMode = (int)ShipSelectMode.NestSelection;
+                    }
 
                     if (CurrentShipSelectMode == ShipSelectMode.ShipSelection)
                     {
