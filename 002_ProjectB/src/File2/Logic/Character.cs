@@ -395,6 +395,7 @@ namespace ProjectB
                 default:
                     break;
             }
+            spec.NestTypes[nestPos] = NestType.InfantryNest;
 
             //check if enough items can be taken out
             switch (nestType)
