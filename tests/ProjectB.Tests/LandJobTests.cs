@@ -1,0 +1,121 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace ProjectB.Tests
+{
+    /// <summary>Jobs 32-33: going ashore on an island, and taking flotsam aboard (QuestOverlay).</summary>
+    [Collection("Game")]
+    public class LandJobTests : IDisposable
+    {
+        private readonly GameHarness m_harness;
+
+        public LandJobTests(GameHarness harness)
+        {
+            m_harness = harness;
+        }
+
+        public void Dispose()
+        {
+            Microsoft.Xna.Framework.GamerServices.Guide.IsTrialMode = true;
+        }
+
+        private GameManager Game
+        {
+            get { return m_harness.Game; }
+        }
+
+        /// <summary>Sails the ship to the home island's shore, away from the dock: the first spot where it may beach.</summary>
+        private void AtTheShore()
+        {
+            TownJobTests.AtSea(m_harness);
+            World world = Game.World;
+            PlayerInstance player = world.Player;
+            WorldLocation start = player.Location;
+            for (float radius = 480f; radius > 100f; radius -= 10f)
+            {
+                for (int step = 0; step < 72; ++step)
+                {
+                    float angle = step * MathHelper.TwoPi / 72f;
+                    WorldLocation spot = new WorldLocation(start.SectionIdx,
+                        new Vector3((float)Math.Cos(angle) * radius, (float)Math.Sin(angle) * radius, 0f));
+                    player.Location = spot;
+                    if (player.Ship.Beachable(world))
+                    {
+                        player.Location = start;
+                        player.Respawn(spot, Vector3.UnitY);
+                        m_harness.Frames(5);
+                        Assert.True(player.Ship.Beachable(world));
+                        return;
+                    }
+                }
+            }
+            player.Location = start;
+            Assert.Fail("no shore to beach on");
+        }
+
+        [Fact]
+        public void Job32_ExploresAnIsland()
+        {
+            AtTheShore();
+            Town town = Game.World.CurrentSector.Town;
+            int explored = town.TimesExplored;
+
+            for (int i = 0; i < 3 && !Game.Scenarios.QuestOverlayActive; ++i)
+            {
+                m_harness.Press(Keys.S);
+                if (!Game.Scenarios.QuestOverlayActive)
+                {
+                    m_harness.Press(Keys.Back);
+                }
+            }
+            Assert.Equal(ShipState.Exploring, Game.World.Player.Ship.State);
+            object island = TownJobTests.Field(Game.Scenarios.QuestOverlay, "m_exploreIsland");
+            Assert.NotEmpty((System.Collections.ICollection)island.GetType().GetField("m_allowableMoves").GetValue(island));
+
+            for (int i = 0; i < 12 && town.TimesExplored == explored && Game.Scenarios.QuestOverlayActive; ++i)
+            {
+                m_harness.Frames(20);
+                m_harness.Press(Keys.Enter);
+            }
+
+            Assert.True((int)island.GetType().GetField("CurrentLogLineCount").GetValue(island) > 0);
+            Assert.True(town.TimesExplored > explored);
+            for (int i = 0; i < 30 && Game.Scenarios.QuestOverlayActive; ++i)
+            {
+                m_harness.Frames(70);
+                m_harness.Press(Keys.Back);
+            }
+            Assert.False(Game.Scenarios.QuestOverlayActive);
+            Assert.Equal(ShipState.Normal, Game.World.Player.Ship.State);
+        }
+
+        [Fact]
+        public void Job33_TakesFlotsamAboard()
+        {
+            TownJobTests.AtSea(m_harness);
+            PlayerInstance player = Game.World.Player;
+            int grain = player.LootPlayer(PlayerItems.Grain);
+            LootBox flotsam = LootBox.DefaultLoot;
+            flotsam.LootCount = new int[LootBox.NumLootTypes];
+            flotsam.LootCount[(int)Loot.Grain] = 3;
+            flotsam.Location = player.Location;
+            Game.World.LootMan.AddLootBox(flotsam);
+            Assert.True(player.Ship.CanLoot(Game.World));
+
+            m_harness.Press(Keys.S);
+            if (!Game.Scenarios.QuestOverlayActive)
+            {
+                m_harness.Press(Keys.Back);
+                m_harness.Press(Keys.S);
+            }
+            Assert.Equal(ShipState.Looting, player.Ship.State);
+            m_harness.Press(Keys.Enter);
+
+            Assert.Equal(grain + 3, player.LootPlayer(PlayerItems.Grain));
+            Assert.False(Game.Scenarios.QuestOverlayActive);
+            player.Ship.LootShip(PlayerItems.Grain, -3);
+        }
+    }
+}
