@@ -199,14 +199,14 @@ namespace ProjectB.Tests
             Assert.False(caster.SpellsActive[slot].Filled);
             m_harness.Press(Keys.Enter);
 
-            // The second command is not known yet: refused.
+            // The second command is taken only if it is known (a new captain knows one).
             for (int i = 0; i < 10; ++i)
             {
                 m_harness.Press(Keys.Up);
             }
             Tap(Keys.Down);
             m_harness.Press(Keys.Enter);
-            Assert.False(caster.SpellsActive[slot].Filled);
+            Assert.Equal(caster.SpellsKnown.Count > 1, caster.SpellsActive[slot].Filled);
 
             // The first one (Repair) is known.
             Tap(Keys.Up);

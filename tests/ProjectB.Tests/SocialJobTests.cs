@@ -64,6 +64,11 @@ namespace ProjectB.Tests
         [Fact]
         public void HostsASessionByItselfInHomeWaters()
         {
+            RegistryJobTests.EnsureTutorialed(m_harness);
+            Game.World.Network.CloseSession();
+            WorldMap map = Game.World.Map;
+            int capital = Game.World.Player.Character.Faction == Faction.Alpha ? map.Faction1Base : map.Faction2Base;
+            WorldUpdate.RespawnAtPort(Game, Game.World, Game.World.Towns[capital]);
             EnsureOnline();
 
             SectionType home = Game.World.CurrentSector.SectionType;

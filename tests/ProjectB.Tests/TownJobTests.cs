@@ -127,7 +127,9 @@ namespace ProjectB.Tests
             object screen = Market(Game, market);
             for (int i = 0; i < 4 && Field(screen, field).ToString() != state; ++i)
             {
-                m_harness.Press(key);
+                // a one-frame tap: a longer hold scrolls a two-item list round to where it was
+                m_harness.Hold(key, 1);
+                m_harness.Frames(3);
             }
             Assert.Equal(state, Field(screen, field).ToString());
         }
