@@ -138,12 +138,12 @@ namespace ProjectB
                 // 18
                 new Button[][]
                 {
-                    new Button[] { Button.RightShoulder }
+                    new Button[] { Button.Y }
                 },
                 // 19
                 new Button[][]
                 {
-                    new Button[] { Button.LeftShoulder }
+                    new Button[] { Button.X }
                 },
                 // 20
                 new Button[][]

@@ -164,7 +164,9 @@ namespace ProjectB
         private static void PlacePlate(ScreenText plate, World world, Matrix viewProj, WorldLocation location, Color color, float alpha)
         {
             Vector2 screen;
-            bool visible = Project(world.WorldOffset.RelativePositionWrap(location), viewProj, out screen);
+            // the scene is drawn in the coordinates of the section the ship is in
+            Vector3 position = world.WorldOffset.RelativePositionWrap(location) + world.WorldOffset.PositionInSection;
+            bool visible = Project(position, viewProj, out screen);
             plate.Cull = alpha <= 0f || !visible;
             if (!plate.Cull)
             {

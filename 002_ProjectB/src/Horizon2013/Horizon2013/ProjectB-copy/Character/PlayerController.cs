@@ -267,7 +267,7 @@ namespace ProjectB
                     }
 
                     Targetable target = t;
-                    Vector3 relPos = target.Spatial.Position - ship.NestSpatials[i].Position;
+                    Vector3 relPos = target.Spatial.Position - ship.NestSpatials[i].World.Position;
                     Single dist = relPos.Length();
 
                     if (dist >= range)
@@ -382,7 +382,7 @@ namespace ProjectB
 
                     if (target != null && nestInRange)
                     {
-                        Vector3 position = target.Spatial.Position - ship.NestSpatials[i].Position;
+                        Vector3 position = target.Spatial.Position - ship.NestSpatials[i].World.Position;
 
                         NestType type = ship.NestTypes[i];
 

@@ -183,7 +183,10 @@ namespace ProjectB
                 // Remove spell-casts that are unfilled
                 int spellIdx = (int)SpellQueue[0];
                 if (!SpellsActive[spellIdx].Filled)
-                    spellIdx = (int)SpellQueue.PopFront();
+                {
+                    SpellQueue.PopFront();
+                    continue;
+                }
 
                 // Execute spell and set cool-down
                 if (SpellsActive[spellIdx].Ready)
