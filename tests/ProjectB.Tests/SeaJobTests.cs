@@ -124,6 +124,12 @@ namespace ProjectB.Tests
             {
                 NewCaptain();
             }
+            // other tests make captains too: leave room for this one (a profile holds 8)
+            while (Game.Profile.CharData.Count > 6)
+            {
+                Game.Profile.CharData.RemoveAt(Game.Profile.LastLoadedCharacter == 0 ? 1 : 0);
+                Game.Profile.LastLoadedCharacter = Game.Profile.CharData.IndexOf(World.Player.Character);
+            }
             NewCaptain();
             m_harness.RunUntil(() => Hint().StartsWith("Press A"), 60);
         }
@@ -171,6 +177,8 @@ namespace ProjectB.Tests
                     enemy = town;
                 }
             }
+            // a sound ship, whatever an earlier fight left of it (as the shipyard's Deploy fits it anew)
+            World.Player.Ship.SetSpecs(Game.PropFactory, World.Player.Ship.Spec, World.Cloth);
             WorldUpdate.RespawnAtPort(Game, World, enemy);
             m_harness.Frames(10);
             Assert.Equal(enemy.Location.SectionIdx, World.Player.Location.SectionIdx);
@@ -219,6 +227,8 @@ namespace ProjectB.Tests
         public void UnfurledSailMovesTheShipAndTheStickTurnsIt()
         {
             AtSea();
+            WorldUpdate.RespawnAtPort(Game, World, null);
+            m_harness.Frames(10);
             Ship ship = World.Player.Ship;
             Vector3 start = World.Player.Location.PositionInSection;
 
@@ -375,6 +385,7 @@ namespace ProjectB.Tests
         public void SailingLessonTeachesTheSailInTheLessonWaters()
         {
             NewSecondCaptain();
+            NagTimer = 0f;
             m_harness.Press(Keys.Enter);
 
             m_harness.RunUntil(() => Hint().StartsWith("Unfurl your sail"), 120);
