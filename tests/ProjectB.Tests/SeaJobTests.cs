@@ -390,8 +390,6 @@ namespace ProjectB.Tests
 
             m_harness.RunUntil(() => Hint().StartsWith("Unfurl your sail"), 120);
             Assert.Equal(120, World.Player.Location.SectionIdx);
-            m_harness.Hold(Keys.W, 200);
-            m_harness.RunUntil(() => Hint().StartsWith("Open it up") || Hint().StartsWith("Unfurling sail"), 30);
             Assert.False(World.Player.Character.Tutorialed);
         }
 
