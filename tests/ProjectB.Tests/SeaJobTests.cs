@@ -185,6 +185,25 @@ namespace ProjectB.Tests
             return enemy;
         }
 
+        /// <summary>
+        /// Fires both broadsides until a shot tells on the town; hits are by chance, so if the town's guns sink
+        /// the ship first it is deployed there again.
+        /// </summary>
+        private void FireUntilHit(Town town)
+        {
+            float health = TownHealth(town);
+            m_harness.RunUntil(() =>
+            {
+                if (World.Player.Ship.State != ShipState.Normal)
+                {
+                    DeployAtEnemyTown();
+                }
+                m_harness.Hold(Keys.Z, 5);
+                m_harness.Hold(Keys.C, 5);
+                return TownHealth(town) < health;
+            }, 120);
+        }
+
         private int LootBoxes
         {
             get { return ((IList)typeof(LootBoxManager).GetField("m_lootBoxes", Private).GetValue(World.LootMan)).Count; }
@@ -261,7 +280,7 @@ namespace ProjectB.Tests
             int xp = World.Player.Character.Experience;
 
             WorldUpdate.RespawnAtPort(Game, World, port);
-            m_harness.RunUntil(() => World.Map.Explored[port.Location.SectionIdx], 10);
+            m_harness.RunUntil(() => World.Map.Explored[port.Location.SectionIdx]);
 
             Assert.True(World.Player.Character.Experience > xp);
             Assert.True(Logbook("You discovered " + World.CurrentSector.GetName() + "!"));
@@ -285,15 +304,9 @@ namespace ProjectB.Tests
         public void BroadsidesFireOnAnEnemyTownInRange()
         {
             Town town = DeployAtEnemyTown();
-            Ship ship = World.Player.Ship;
             float health = TownHealth(town);
 
-            m_harness.RunUntil(() =>
-            {
-                m_harness.Hold(Keys.Z, 5);
-                m_harness.Hold(Keys.C, 5);
-                return TownHealth(town) < health || ship.State != ShipState.Normal;
-            }, 120);
+            FireUntilHit(town);
 
             Assert.True(TownHealth(town) < health);
         }
@@ -360,13 +373,7 @@ namespace ProjectB.Tests
         public void KnockingOutEveryGunSubjugatesTheTownAndFreesLoot()
         {
             Town town = DeployAtEnemyTown();
-            float health = TownHealth(town);
-            m_harness.RunUntil(() =>
-            {
-                m_harness.Hold(Keys.Z, 5);
-                m_harness.Hold(Keys.C, 5);
-                return TownHealth(town) < health || World.Player.Ship.State != ShipState.Normal;
-            }, 120);
+            FireUntilHit(town);
             Assert.True(town.TargetTags.IsTagged(World.Player.GlobalID));
             int loot = LootBoxes;
 

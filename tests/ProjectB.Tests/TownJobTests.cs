@@ -64,9 +64,13 @@ namespace ProjectB.Tests
             Guide.IsTrialMode = false;
             if (game.Profile.Default)
             {
-                harness.Frames(30);
-                harness.Press(Keys.Enter);
-                harness.RunUntil(() => Guide.IsVisible, 10);
+                // the menu takes A once it has come up
+                for (int i = 0; i < 20 && !Guide.IsVisible; ++i)
+                {
+                    harness.Frames(30);
+                    harness.Press(Keys.Enter);
+                }
+                Assert.True(Guide.IsVisible);
                 foreach (char c in "Chandler")
                 {
                     Guide.OnTextInput(c, Keys.None);
@@ -427,6 +431,8 @@ namespace ProjectB.Tests
             m_harness.Frames(5);
             Assert.Equal("Gull", spec.Name);
 
+            // no ship is deployed in combat (30 s after the last hit taken, as from a town's guns)
+            m_harness.RunUntil(() => !Game.World.Player.InCombat);
             Town town = Town;
             m_harness.Press(Keys.Enter);
             m_harness.Press(Keys.Enter);
