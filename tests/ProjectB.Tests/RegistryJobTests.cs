@@ -143,6 +143,8 @@ namespace ProjectB.Tests
         {
             EnsureCaptain(m_harness);
             GameManager game = m_harness.Game;
+            // no ship is redeployed in combat (30 s after the last hit taken, as from a town's guns)
+            m_harness.RunUntil(() => !game.World.Player.InCombat);
             OpenRegistry(m_harness, GameOverlay.Mode.ShipCustom);
             PressUntil(m_harness, () => !game.Scenarios.OverlayActive, Keys.Enter);
             m_harness.Frames(10);

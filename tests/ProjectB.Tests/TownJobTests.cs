@@ -97,17 +97,18 @@ namespace ProjectB.Tests
             }
         }
 
-        /// <summary>At a friendly dock, the town's markets open (QuestOverlay button; B dismisses a trial nag).</summary>
+        /// <summary>
+        /// A sound ship at a friendly dock, whatever an earlier test left of it (fitted anew and redeployed, as the
+        /// shipyard's Deploy does), and the town's markets open (QuestOverlay button).
+        /// </summary>
         internal static void Docked(GameHarness harness)
         {
             GameManager game = harness.Game;
             AtSea(harness);
             Ship ship = game.World.Player.Ship;
-            if (!ship.Dockable(game.World))
-            {
-                WorldUpdate.RespawnAtPort(game, game.World, null);
-                harness.Frames(10);
-            }
+            ship.SetSpecs(game.PropFactory, ship.Spec, game.World.Cloth);
+            WorldUpdate.RespawnAtPort(game, game.World, null);
+            harness.Frames(10);
             for (int i = 0; i < 4 && ship.State != ShipState.Docked; ++i)
             {
                 harness.Press(Keys.S);

@@ -139,6 +139,27 @@ namespace ProjectB.Tests
             WorldUpdate.RespawnAtPort(game, world, null);
         }
 
+        /// <summary>A ship respawned at its capital is moored clear of the piers, so the town doesn't wear it down.</summary>
+        [Fact]
+        public void ShipRespawnedAtTheCapitalLiesClearOfItsPiers()
+        {
+            AtSea();
+            GameManager game = m_harness.Game;
+            World world = game.World;
+            Town capital = world.Towns.First(t => t.IsTown() && t.BaseTown && t.Faction == world.Player.Faction);
+            Ship ship = world.Player.Ship;
+
+            for (int i = 0; i < 12; ++i)
+            {
+                WorldUpdate.RespawnAtPort(game, world, capital);
+                for (int frame = 0; frame < 40; ++frame)
+                {
+                    m_harness.Frame();
+                    Assert.Equal(0f, ship.CollisionForce.Length());
+                }
+            }
+        }
+
         [Fact]
         public void SpellCastByTheShipReachesItsTargetAndIsLogged()
         {

@@ -213,7 +213,7 @@ namespace ProjectB
                     portLocation.Z              = 0; //ignore the weirdness associated wiht Dock not at 0 height.
 
                     if (building.SpecificBuilding == SpecificBuildings.Dock_Capital)
-                        portLocation           += portRight * MathUtil.Rand(25, 45) * MathUtil.RandSign() + portForward * 35;
+                        portLocation           += portRight * MathUtil.Rand(25, 28) * MathUtil.RandSign() + portForward * 35; // clear of the piers at 37 +-4 (Town.GenerateAndPosition)
                     else 
                         portLocation           += portRight * MathUtil.Rand(-8f, 8f) + portForward * 35;
                     destination.PositionInSection = portLocation;
