@@ -116,6 +116,10 @@ namespace ProjectB.Tests
                 RegistryJobTests.TypeIntoKeyboard("Ahoy there");
                 m_harness.Frames(5);
                 Assert.True(Shows(Game.Scenarios.Chat.Text, "Ahoy there"));
+                // the writer's name ends at the centre line, left of where the line begins
+                ScreenText line = Game.Scenarios.Chat.Text.First(t => !t.Cull && t.Text.ToString() == "Ahoy there");
+                ScreenText name = Game.Scenarios.Chat.Text.First(t => !t.Cull && t.Text.ToString() == Game.World.Player.Character.Name + ":");
+                Assert.True(name.Right && !line.Right && name.WorldPosition.X < line.WorldPosition.X);
 
                 PacketReader reader = new PacketReader();
                 string heard = null;

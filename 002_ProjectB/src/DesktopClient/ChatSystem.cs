@@ -195,7 +195,7 @@ namespace ProjectB
             vignetteEntry = new ScreenSprite(new Handle<Microsoft.Xna.Framework.Graphics.Texture2D>("ui_gradient_vignette_tl"));
             m_vignetteLog = vignetteEntry;
             m_allSprite.Add(vignetteEntry);
-            Reposition(position, scale, top, true);
+            Reposition(position, scale, top, false);
             m_minTimeFade = 10.0f;
             m_lastMsgIdx = 0;
 
