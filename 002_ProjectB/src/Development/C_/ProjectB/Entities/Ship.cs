@@ -1359,9 +1359,9 @@ namespace ProjectB
 			if (sector != null)
 			{
 				Town town = sector.Town;
-				friendly = town.IsFriendly(Instance);
+				friendly = town != null && town.IsFriendly(Instance);
 				
-				int size = town.TownSize;
+				int size = town != null ? town.TownSize : 0;
 				if (size > 0)
 				{
 					Vector3 localPos;
