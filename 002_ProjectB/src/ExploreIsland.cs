@@ -715,7 +715,7 @@ namespace ProjectB
                                     bool trueEffect = (MathUtil.Rand(0.0f, 1.0f) > (0.25f * cm.Dodge));
                                     if (trueEffect)
                                     {
-                                        int randomHeal = -MathUtil.Rand(minHeal, maxHeal);
+                                        int randomHeal = MathUtil.Rand(minHeal, maxHeal);
                                         float healthDone = cm.ChangeHealth(randomHeal);
                                         CrewHealthDelta[i] = (int)healthDone;
                                         healTotal += MathUtil.Abs((int)healthDone);
