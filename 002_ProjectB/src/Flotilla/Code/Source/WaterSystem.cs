@@ -346,7 +346,7 @@ namespace ProjectB
 			Plane horiz = new Plane(Vector3.UnitZ, 0.0f);
 			float? topLeftEnd = new Ray(camPos, botRightDir).Intersects(horiz);
 			float? topRightEnd = new Ray(camPos, botLeftDir).Intersects(horiz);
-			if (!topLeftEnd.HasValue | !topRightEnd.HasValue) {
+			if (topLeftEnd.HasValue | topRightEnd.HasValue) {
 				botRightDir = botRightDir * (topLeftEnd.HasValue ? topLeftEnd.Value : 1.0f);
 				botLeftDir = botLeftDir * (topRightEnd.HasValue ? topRightEnd.Value : 1.0f);
 			}
@@ -775,7 +775,7 @@ namespace ProjectB
 			float hBotRight = m_foamPatch[ix2 + iy1 * 65];
 			float hLeft = hTopLeft * distLeft + hTopRight * distRight;
 			float hRight = hBotLeft * distLeft + hBotRight * distRight;
-			float height = hLeft * (1.0f - distBot) + hRight * distBot;
+			float height = hLeft * distBot + hRight * (1.0f - distBot);
 			return height;
 		}
 
@@ -808,7 +808,7 @@ namespace ProjectB
 			float hBotRight = m_heightPatch[ix2 + iy1 * (WATERCHUNKWIDTH + 1)];
 			float hLeft = hTopLeft * distLeft + hTopRight * distRight;
 			float hRight = hBotLeft * distLeft + hBotRight * distRight;
-			float height = hLeft * (1.0f - distBot) + hRight * distBot;
+			float height = hLeft * distBot + hRight * (1.0f - distBot);
 			return height;
 		}
 
