@@ -1074,7 +1074,7 @@ namespace ProjectB
         // Crew functions
         public void GenerateCrewHires(Character character, Town town)
         {
-            bool regen = m_crewSector != town.Location.SectionIdx;
+            bool regen = m_crewSector != town.Location.SectionIdx || !m_crewHires[0].Initialized;
             m_crewSector = town.Location.SectionIdx;
             if (regen)
             {
