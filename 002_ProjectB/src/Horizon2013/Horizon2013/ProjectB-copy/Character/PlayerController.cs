@@ -291,7 +291,7 @@ namespace ProjectB
                     Boolean inRange = SpellProcessor.InRange(ship.NestTypes[i], dist);
                     Single targetDotX = Vector3.Dot(ship.Spatial.Right, relPos);
 
-                    targetDotX *= 1.0f - dist * range;
+                    targetDotX *= 1.0f - dist / range;
 
                     if (player.Targeting.Foe == target)
                     {
@@ -401,44 +401,47 @@ namespace ProjectB
 
                         Boolean fireShot = ship.FireNestAndEffects(world, i, !blindHit);
 
-                        if (fireShot && blindHit)
+                        if (fireShot)
                         {
-                            instance.AddTaggedInstance(target.GlobalID);
-
-                            Single damage = ship.Damage(i);
-
-                            switch (type)
+                            if (blindHit)
                             {
-                                case NestType.InfantryNest:
-                                    {
-                                        events.CastSpell(SpellEvent.Spell(
-                                            SpellType.SmallArms,
-                                            instance.GlobalID,
-                                            target.GlobalID,
-                                            0, 0, 0, damage));
+                                instance.AddTaggedInstance(target.GlobalID);
 
-                                        break;
-                                    }
-                                case NestType.Cannon:
-                                    {
-                                        events.CastSpell(SpellEvent.Spell(
-                                            SpellType.Cannon,
-                                            instance.GlobalID,
-                                            target.GlobalID,
-                                            0, 0, 0, damage));
+                                Single damage = ship.Damage(i);
 
-                                        break;
-                                    }
-                                case NestType.Bombard:
-                                    {
-                                        events.CastSpell(SpellEvent.Spell(
-                                            SpellType.Bombard,
-                                            instance.GlobalID,
-                                            target.GlobalID,
-                                            0, 0, 0, damage));
+                                switch (type)
+                                {
+                                    case NestType.InfantryNest:
+                                        {
+                                            events.CastSpell(SpellEvent.Spell(
+                                                SpellType.SmallArms,
+                                                instance.GlobalID,
+                                                target.GlobalID,
+                                                0, 0, 0, damage));
 
-                                        break;
-                                    }
+                                            break;
+                                        }
+                                    case NestType.Cannon:
+                                        {
+                                            events.CastSpell(SpellEvent.Spell(
+                                                SpellType.Cannon,
+                                                instance.GlobalID,
+                                                target.GlobalID,
+                                                0, 0, 0, damage));
+
+                                            break;
+                                        }
+                                    case NestType.Bombard:
+                                        {
+                                            events.CastSpell(SpellEvent.Spell(
+                                                SpellType.Bombard,
+                                                instance.GlobalID,
+                                                target.GlobalID,
+                                                0, 0, 0, damage));
+
+                                            break;
+                                        }
+                                }
                             }
 
                             fired = true;
