@@ -1561,7 +1561,6 @@ namespace ProjectB
             var ship = Game.World.Player.Ship;
             if (ship.State != ShipState.CapSized)
                 ship.State = ShipState.Normal;
-            Game.World.Player.Ship.State = ShipState.Normal;
 
             Game.SaveProfile();
 
