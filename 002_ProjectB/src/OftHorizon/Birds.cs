@@ -313,9 +313,6 @@ namespace ProjectB
                 bpFlap.Spatial.Position = boidPos;
                 bpFlap.Spatial.Rotation = rotation;
 
-                bpSoar.Spatial.Scale = new Vector3(1f);
-                bpFlap.Spatial.Scale = new Vector3(1f);
-
                 this.BirdEnts.Add(isFlapping ? bpFlap : bpSoar);
             }
 
