@@ -328,13 +328,12 @@ namespace ProjectB
 
                 if (building.KnockedOut == false)
                 {
-                    isDirty = isDirty ||
-                        SpellProcessor.ProcessIncomingSpells(runTime,
+                    isDirty = SpellProcessor.ProcessIncomingSpells(runTime,
                                                              world,
                                                              game.Scenarios.SpellLog,
                                                              building,
                                                              building,
-                                                             true);
+                                                             true) || isDirty;
                     SpellProcessor.UpdateStats(building.GlobalID, building, true);
                 }
                 else
