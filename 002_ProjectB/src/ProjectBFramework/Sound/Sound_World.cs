@@ -239,7 +239,7 @@ namespace ProjectB
 				var townCenter = world.CurrentSector.Town.Location.WorldPosUnit - new Vector3(0.5f, 0.5f, 0f);
 				int hour = (int)((runTime.DayTimeUnit + townCenter.X) * 24);
 				int bm = -1;
-				if (m_lastHour != runTime.DayHourUnit)
+				if (m_lastHour != hour)
 				{
 					if (m_lastHour != -1)
 					{
