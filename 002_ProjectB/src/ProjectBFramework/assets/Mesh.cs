@@ -43,22 +43,22 @@ namespace ProjectB
 
         public Vector3[] Positions
         {
-            set { m_positions = Copy(value, m_positions); m_positionsDirty = true; }
+            set { m_positions = Copy(value); m_positionsDirty = true; }
         }
 
         public Vector3[] Normals
         {
-            set { m_normals = Copy(value, m_normals); m_normalsDirty = true; }
+            set { m_normals = Copy(value); m_normalsDirty = true; }
         }
 
         public Color[] Colors
         {
-            set { m_colors = Copy(value, m_colors); m_colorsDirty = true; }
+            set { m_colors = Copy(value); m_colorsDirty = true; }
         }
 
         public Vector3[] Tangents
         {
-            set { m_tangents = Copy(value, m_tangents); m_tangentsDirty = true; }
+            set { m_tangents = Copy(value); m_tangentsDirty = true; }
         }
 
         public void FinalizeBinding()
@@ -99,12 +99,9 @@ namespace ProjectB
             }
         }
 
-        private static T[] Copy<T>(T[] source, T[] target)
+        private static T[] Copy<T>(T[] source)
         {
-            if (target == null || target.Length != source.Length)
-            {
-                target = new T[source.Length];
-            }
+            T[] target = new T[source.Length];
             Array.Copy(source, target, source.Length);
             return target;
         }
