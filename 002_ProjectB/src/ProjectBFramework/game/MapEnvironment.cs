@@ -97,7 +97,6 @@ namespace ProjectB
                                     newTree.Tint = new Vector4(0.5f, 0.5f, 0.5f, 1f);
 
                                     trees.Add(newTree);
-                                    treeSpacing += 1f;
                                 }
                             }
                         }
