@@ -209,6 +209,7 @@ namespace ProjectB
                         float cooldown = MathUtil.Max(SpellsActive[i].CoolDownTimeLeft, SpellCaster.MinTimeBetweenSpells);
                         SpellsActive[i].CoolDownTimeLeft = cooldown;
                     }
+                    SpellsActive[spellIdx].CoolDownTimeLeft = MathUtil.Max(s.CoolDown, SpellsActive[spellIdx].CoolDownTimeLeft);
 
                     break;
                 }
