@@ -440,7 +440,7 @@ namespace ProjectB
 				{
 					if (isIndoors)
 					{
-						handle = FXHelper.ParticleRain;
+						handle = FXHelper.ParticleRainFar;
 					}
 					else
 					{
