@@ -43,6 +43,7 @@ namespace ProjectB
         public void AssetReload(string name)
         {
             AssetUnload(name);
+            m_content.UnloadAsset(name);
             AssetLoad(name);
         }
 
