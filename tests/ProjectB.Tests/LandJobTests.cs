@@ -55,13 +55,10 @@ namespace ProjectB.Tests
             Assert.Fail("no shore to beach on");
         }
 
-        [Fact]
-        public void Job32_ExploresAnIsland()
+        /// <summary>Goes ashore from the shore: the island's explore screen opens with moves to choose.</summary>
+        private object GoAshore()
         {
             AtTheShore();
-            Town town = Game.World.CurrentSector.Town;
-            int explored = town.TimesExplored;
-
             for (int i = 0; i < 3 && !Game.Scenarios.QuestOverlayActive; ++i)
             {
                 m_harness.Press(Keys.S);
@@ -73,6 +70,32 @@ namespace ProjectB.Tests
             Assert.Equal(ShipState.Exploring, Game.World.Player.Ship.State);
             object island = TownJobTests.Field(Game.Scenarios.QuestOverlay, "m_exploreIsland");
             Assert.NotEmpty((System.Collections.ICollection)island.GetType().GetField("m_allowableMoves").GetValue(island));
+            return island;
+        }
+
+        private static T Public<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name).GetValue(owner);
+        }
+
+        /// <summary>Backs out of the island to the ship.</summary>
+        private void Leave()
+        {
+            for (int i = 0; i < 30 && Game.Scenarios.QuestOverlayActive; ++i)
+            {
+                m_harness.Frames(70);
+                m_harness.Press(Keys.Back);
+            }
+            Assert.False(Game.Scenarios.QuestOverlayActive);
+            Assert.Equal(ShipState.Normal, Game.World.Player.Ship.State);
+        }
+
+        [Fact]
+        public void Job32_ExploresAnIsland()
+        {
+            object island = GoAshore();
+            Town town = Game.World.CurrentSector.Town;
+            int explored = town.TimesExplored;
 
             for (int i = 0; i < 12 && town.TimesExplored == explored && Game.Scenarios.QuestOverlayActive; ++i)
             {
@@ -82,13 +105,37 @@ namespace ProjectB.Tests
 
             Assert.True((int)island.GetType().GetField("CurrentLogLineCount").GetValue(island) > 0);
             Assert.True(town.TimesExplored > explored);
-            for (int i = 0; i < 30 && Game.Scenarios.QuestOverlayActive; ++i)
+            Leave();
+        }
+
+        [Fact]
+        public void CrewTravellingSwiftlyAshoreIsNotHurt()
+        {
+            object island = GoAshore();
+            Character captain = Game.World.Player.Character;
+            Character.CrewPositions[] posts = Public<Character.CrewPositions[]>(island, "CrewOrder");
+            for (int i = 0; i < 4 && i < captain.CrewCount; ++i)
             {
-                m_harness.Frames(70);
-                m_harness.Press(Keys.Back);
+                captain.SetHero(posts[i], i);
             }
-            Assert.False(Game.Scenarios.QuestOverlayActive);
-            Assert.Equal(ShipState.Normal, Game.World.Player.Ship.State);
+
+            bool swift = false;
+            for (int i = 0; i < 60 && !swift && Game.Scenarios.QuestOverlayActive; ++i)
+            {
+                m_harness.Frames(20);
+                m_harness.Press(Keys.Enter);
+                System.Text.StringBuilder[] lines = Public<System.Text.StringBuilder[]>(island, "LogLines");
+                for (int line = 0; line < Public<int>(island, "CurrentLogLineCount"); ++line)
+                {
+                    swift |= lines[line].ToString() == "You travel swiftly.";
+                }
+                if (swift)
+                {
+                    Assert.All(Public<int[]>(island, "CrewHealthDelta"), delta => Assert.True(delta >= 0));
+                }
+            }
+            Assert.True(swift);
+            Leave();
         }
 
         [Fact]
