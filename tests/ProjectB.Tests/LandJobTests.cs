@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ProjectB.Tests
 {
-    /// <summary>Jobs 32-33: going ashore on an island, and taking flotsam aboard (QuestOverlay).</summary>
+    /// <summary>Going ashore on an island, and taking flotsam aboard (QuestOverlay).</summary>
     [Collection("Game")]
     public class LandJobTests : IDisposable
     {
@@ -91,7 +91,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job32_ExploresAnIsland()
+        public void ExploresAnIsland()
         {
             object island = GoAshore();
             Town town = Game.World.CurrentSector.Town;
@@ -139,7 +139,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job33_TakesFlotsamAboard()
+        public void TakesFlotsamAboard()
         {
             TownJobTests.AtSea(m_harness);
             PlayerInstance player = Game.World.Player;

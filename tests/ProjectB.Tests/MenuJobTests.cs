@@ -8,7 +8,7 @@ using Xunit;
 namespace ProjectB.Tests
 {
     /// <summary>
-    /// Start-up and the main menu (jobs 2-11) played through the keys: Tab opens the menu, the arrow keys move,
+    /// Start-up and the main menu played through the keys: Tab opens the menu, the arrow keys move,
     /// Enter is A, Backspace is B, and the Guide keyboard takes the typed name.
     /// </summary>
     [Collection("Game")]

@@ -83,7 +83,7 @@ namespace ProjectB.Tests
             PressUntil(harness, () => scenarios.GameOverlay.CurrentMode == mode, Keys.E);
         }
 
-        /// <summary>The lesson ends by abandoning ship in the ship registry (job 22).</summary>
+        /// <summary>The lesson ends by abandoning ship in the ship registry.</summary>
         internal static void EnsureTutorialed(GameHarness harness)
         {
             EnsureCaptain(harness);

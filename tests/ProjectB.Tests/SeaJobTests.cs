@@ -241,7 +241,6 @@ namespace ProjectB.Tests
             return false;
         }
 
-        // Job 12
         [Fact]
         public void UnfurledSailMovesTheShipAndTheStickTurnsIt()
         {
@@ -264,7 +263,6 @@ namespace ProjectB.Tests
             Assert.Equal(0f, ship.SetSpeedPercent);
         }
 
-        // Job 13
         [Fact]
         public void ReachingAnUnexploredPortLogsItGivesExperienceAndShowsItsName()
         {
@@ -299,7 +297,6 @@ namespace ProjectB.Tests
             Assert.InRange(Hud.m_areaDeclare.Position.Y * 720f, screen.Y - 5f, screen.Y + 5f);
         }
 
-        // Job 14
         [Fact]
         public void BroadsidesFireOnAnEnemyTownInRange()
         {
@@ -311,7 +308,7 @@ namespace ProjectB.Tests
             Assert.True(TownHealth(town) < health);
         }
 
-        // Job 14: the Target button picks a foe and the Untarget button lets it go
+        // The Target button picks a foe and the Untarget button lets it go
         [Fact]
         public void TargetButtonPicksAForeignBuilding()
         {
@@ -331,7 +328,7 @@ namespace ProjectB.Tests
             Assert.Null(targeting.Foe);
         }
 
-        // Job 15, and an empty slot (all but one for a new captain) is passed over
+        // An empty slot (all but one for a new captain) is passed over
         [Fact]
         public void CommandFromTheWheelRepairsAndAnEmptySlotIsSkipped()
         {
@@ -352,7 +349,6 @@ namespace ProjectB.Tests
             Assert.True(Logbook(World.Player.Character.Name + " repaired"));
         }
 
-        // Job 16
         [Fact]
         public void SunkShipRespawnsRepairedAtAFriendlyPort()
         {
@@ -368,7 +364,7 @@ namespace ProjectB.Tests
             Assert.Equal(1f, LowestSide(ship));
         }
 
-        // Job 17: a hit tags the captain; once every gun is knocked out the town yields its loot
+        // A hit tags the captain; once every gun is knocked out the town yields its loot
         [Fact]
         public void KnockingOutEveryGunSubjugatesTheTownAndFreesLoot()
         {
@@ -387,7 +383,6 @@ namespace ProjectB.Tests
             Assert.True(LootBoxes > loot);
         }
 
-        // Job 18
         [Fact]
         public void SailingLessonTeachesTheSailInTheLessonWaters()
         {
@@ -400,7 +395,6 @@ namespace ProjectB.Tests
             Assert.False(World.Player.Character.Tutorialed);
         }
 
-        // Job 18: the skip
         [Fact]
         public void SkippingTheLessonSendsTheCaptainToAFriendlyPort()
         {
@@ -414,7 +408,6 @@ namespace ProjectB.Tests
             Assert.True(World.Player.Ship.Dockable(World));
         }
 
-        // Job 19
         [Fact]
         public void TrialNagComesAfter240SecondsAndTheStoreOpensNothing()
         {

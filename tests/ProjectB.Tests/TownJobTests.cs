@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ProjectB.Tests
 {
-    /// <summary>Jobs 25-31: docked at a friendly town (QuestOverlay, BazaarScreen, PlazaScreen, ShipLoadoutScreen).</summary>
+    /// <summary>Docked at a friendly town (QuestOverlay, BazaarScreen, PlazaScreen, ShipLoadoutScreen).</summary>
     [Collection("Game")]
     public class TownJobTests : IDisposable
     {
@@ -60,7 +60,7 @@ namespace ProjectB.Tests
         {
             GameManager game = harness.Game;
             harness.Start();
-            // The trial nag (job 19) would take the A presses meant for the markets; Dispose puts the trial back.
+            // The trial nag would take the A presses meant for the markets; Dispose puts the trial back.
             Guide.IsTrialMode = false;
             if (game.Profile.Default)
             {
@@ -155,7 +155,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job25_ChoosesAMarketAndOpensIt()
+        public void ChoosesAMarketAndOpensIt()
         {
             Docked(m_harness);
 
@@ -183,7 +183,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job26_BuysAndSellsGoodsAtTheBazaar()
+        public void BuysAndSellsGoodsAtTheBazaar()
         {
             Docked(m_harness);
             Captain.Credit = Math.Max(Captain.Credit, 500);
@@ -214,7 +214,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job26_APurchaseBeyondCreditOrHoldIsRefused()
+        public void APurchaseBeyondCreditOrHoldIsRefused()
         {
             Docked(m_harness);
             PlayerInstance player = Game.World.Player;
@@ -243,7 +243,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job27_SellsMapDataAtTheAthenaeum()
+        public void SellsMapDataAtTheAthenaeum()
         {
             AtSea(m_harness);
             WaitFor(env => env.DayIntensity <= 0.998f);
@@ -284,7 +284,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job28_LearnsACommandAtTheAcademy()
+        public void LearnsACommandAtTheAcademy()
         {
             AtSea(m_harness);
             WaitFor(env => env.NightIntensity < 0.1f);
@@ -316,7 +316,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job29_BuysTheCrewARound()
+        public void BuysTheCrewARound()
         {
             Docked(m_harness);
             Captain.Credit = Math.Max(Captain.Credit, 500);
@@ -344,7 +344,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job29_HiresARecruitAtNight()
+        public void HiresARecruitAtNight()
         {
             AtSea(m_harness);
             WaitFor(env => env.DayIntensity < 0.5f);
@@ -383,7 +383,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job30_BuysACannonAtTheArmory()
+        public void BuysACannonAtTheArmory()
         {
             AtSea(m_harness);
             WaitFor(env => env.NightIntensity < 0.1f);
@@ -408,7 +408,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job31_RenamesAndDeploysAShip()
+        public void RenamesAndDeploysAShip()
         {
             Docked(m_harness);
             ShipSpec spec = Game.World.Player.Ship.Spec;
@@ -445,7 +445,7 @@ namespace ProjectB.Tests
         }
 
         [Fact]
-        public void Job31_FitsACannonToANest()
+        public void FitsACannonToANest()
         {
             Docked(m_harness);
             ShipSpec spec = Game.World.Player.Ship.Spec;
