@@ -661,14 +661,14 @@ namespace ProjectB
 				int index = vtu.Idx;
 				int jaddi = j + 1;
 				int jsubi = j - 1;
-				if (jaddi >= 65) {
+				if (jaddi >= WATERVWIDTH) {
 					jaddi = j;
 				} else if (jsubi < 0) {
 					jsubi = j;
 				}
 				int isubi = i - 1;
 				int iaddi = i + 1;
-				if (iaddi >= 65) {
+				if (iaddi >= WATERVWIDTH) {
 					iaddi = i;
 				} else if (isubi < 0) {
 					isubi = i;
@@ -769,10 +769,10 @@ namespace ProjectB
 			float distRight = x - (int)x;
 			float distLeft = 1.0f - distRight;
 			float distBot = y - (int)y;
-			float hTopLeft = m_foamPatch[ix1 + iy2 * 65];
-			float hTopRight = m_foamPatch[ix2 + iy2 * 65];
-			float hBotLeft = m_foamPatch[ix1 + iy1 * 65];
-			float hBotRight = m_foamPatch[ix2 + iy1 * 65];
+			float hTopLeft = m_foamPatch[ix1 + iy2 * (WATERCHUNKWIDTH + 1)];
+			float hTopRight = m_foamPatch[ix2 + iy2 * (WATERCHUNKWIDTH + 1)];
+			float hBotLeft = m_foamPatch[ix1 + iy1 * (WATERCHUNKWIDTH + 1)];
+			float hBotRight = m_foamPatch[ix2 + iy1 * (WATERCHUNKWIDTH + 1)];
 			float hLeft = hTopLeft * distLeft + hTopRight * distRight;
 			float hRight = hBotLeft * distLeft + hBotRight * distRight;
 			float height = hLeft * distBot + hRight * (1.0f - distBot);
@@ -785,7 +785,7 @@ namespace ProjectB
 			y = (y - FullWaterOffset.Y) * WATERSCALEINV;
 			int ix = MathUtil.Clamp((int)(x + 0.5f), 0, WATERCHUNKWIDTH - 1);
 			int iy = MathUtil.Clamp((int)(y + 0.5f), 0, WATERCHUNKWIDTH - 1);
-			float c = m_foamPatch[ix + iy * 65];
+			float c = m_foamPatch[ix + iy * (WATERCHUNKWIDTH + 1)];
 			return c;
 		}
 
@@ -982,7 +982,7 @@ namespace ProjectB
 					if (distance < maxDist) {
 						float interp = 1.0f - distance * farInv;
 						float newHeight = finalHeight * interp;
-						int index = tx + ty * 65;
+						int index = tx + ty * (WATERCHUNKWIDTH + 1);
 						float height = m_foamPatch[index];
 						float finalHt = newHeight;
 						if (finalHt > height) {
@@ -1009,7 +1009,7 @@ namespace ProjectB
 						float interp = 1.0f - distance * farInv;
 						float newHeight = finalHeight * interp;
 						float delta = rate * interp;
-						int index = tx + ty * 65;
+						int index = tx + ty * (WATERCHUNKWIDTH + 1);
 						float height = m_foamPatch[index];
 						if (height > 1.0f && newHeight > height) {
 							float finalHt = newHeight;
@@ -1038,7 +1038,7 @@ namespace ProjectB
 					if (distance < maxDist) {
 						float interp = 1.0f - distance * farInv;
 						float delta = rate * interp;
-						int index = tx + ty * 65;
+						int index = tx + ty * (WATERCHUNKWIDTH + 1);
 						float height = m_foamPatch[index];
 						if (height > 1.0f) {
 							height = finalHeight > 1.0f ? finalHeight : 1.0f;
@@ -1064,7 +1064,7 @@ namespace ProjectB
 				int ty = iy + i;
 				for (int j = -1; j <= 1; j++) {
 					int tx = ix + j;
-					int index = tx + ty * 65;
+					int index = tx + ty * (WATERCHUNKWIDTH + 1);
 					if (i == 0 & j == 0) {
 						float height = m_heightPatch[index];
 						float heightChange = finalHeight - height;
@@ -1097,7 +1097,7 @@ namespace ProjectB
 				int ty = iy + i;
 				for (int j = -1; j <= 1; j++) {
 					int tx = ix + j;
-					int index = tx + ty * 65;
+					int index = tx + ty * (WATERCHUNKWIDTH + 1);
 					Vector2 pos = new Vector2(GetPositionX(tx), GetPositionY(ty));
 					float distance = (pos - v).Length();
 					if (distance < maxDist) {
