@@ -832,11 +832,11 @@ namespace ProjectB
             // text
             Vector2 listIconPos = new Vector2(0.85f, 0.2f);
             Vector2 spellListGap = new Vector2(0f, (1f - listIconPos.Y * 2f) / 8f);
-            Vector2 spellListIconSpeel = new Vector2(0.4f, 0.06f);
+            Vector2 spellListTextScale = new Vector2(0.4f, 0.06f);
             for (int i = 0; i < 8; i++)
             {
                 ScreenText crew = new ScreenText(yellowFont);
-                crew.Scale = spellListIconSpeel;
+                crew.Scale = spellListTextScale;
                 crew.Alignment = ScreenText.Justification.Right;
                 crew.Position = listIconPos + spellListGap * i;
                 crew.Depth = 0.9f;
@@ -1030,9 +1030,9 @@ namespace ProjectB
             Vector2 texPos = new Vector2(texNameHalfWidth * 0.5f, texNameHalfWidth * 0.5f);
             for (int sectionJ = 0; sectionJ < WorldMap.MapSectionWidth; sectionJ++)
             {
-                for (int sectionIHMM = 0; sectionIHMM < WorldMap.MapSectionWidth; sectionIHMM++)
+                for (int sectionI = 0; sectionI < WorldMap.MapSectionWidth; sectionI++)
                 {
-                    Vector2 namePos = texPos + (new Vector2(sectionIHMM, sectionJ)) * texNameHalfWidth;
+                    Vector2 namePos = texPos + (new Vector2(sectionI, sectionJ)) * texNameHalfWidth;
                     ScreenText name = new ScreenText(Palette.Font);
                     name.Scale = textArea;
                     name.Alignment = ScreenText.Justification.Center;
@@ -1062,10 +1062,10 @@ namespace ProjectB
         public override void Update(RunTime runTime)
         {
             float dt = runTime.FrameTime;
-            float scalin = runTime.FrameTime * 7f;
-            if (m_scaleIn + scalin < 1f)
+            float scaleStep = runTime.FrameTime * 7f;
+            if (m_scaleIn + scaleStep < 1f)
             {
-                m_scaleIn += scalin;
+                m_scaleIn += scaleStep;
             }
             else
             {
@@ -1141,9 +1141,9 @@ namespace ProjectB
 
             if (m_mode != Mode.MapView)
             {
-                float tooDumb = 0f;
-                tooDumb = MathUtil.Lerp(0.9f, m_mapScale, tooDumb);
-                m_mapScale = MathUtil.Clamp(tooDumb, 0f, 1f);
+                float newMapScale = 0f;
+                newMapScale = MathUtil.Lerp(0.9f, m_mapScale, newMapScale);
+                m_mapScale = MathUtil.Clamp(newMapScale, 0f, 1f);
 
                 Vector2 targ = new Vector2(0.5f, 0.5f);
                 targ = Vector2.Lerp(m_mapWindowPos, targ, Game.RunTime.FrameTime * 5f);
@@ -1287,58 +1287,58 @@ namespace ProjectB
                 world.SpellMan.PlaySound(Game.Sounds, caster.GetSpell(rolSelected), player.Location.PositionInSection, 0.5f);
             }
 
-            int stagelRoleCloserSir = 0;
-            for ( ; startingMove < caster.SpellsKnown.Count && stagelRoleCloserSir < 8; stagelRoleCloserSir++, startingMove++)
+            int section = 0;
+            for ( ; startingMove < caster.SpellsKnown.Count && section < 8; section++, startingMove++)
             {
                 Spell testSpell = spellManager.Spell(caster.SpellsKnown[startingMove]);
 
-                m_spellList[stagelRoleCloserSir].Text.Length = 0;
-                m_spellList[stagelRoleCloserSir].Text.Append(testSpell.SpellName);
-                m_spellList[stagelRoleCloserSir].Tint = colorNone;
+                m_spellList[section].Text.Length = 0;
+                m_spellList[section].Text.Append(testSpell.SpellName);
+                m_spellList[section].Tint = colorNone;
 
-                m_spellListIcon[stagelRoleCloserSir].Texture = testSpell.Icon;
-                m_spellListIcon[stagelRoleCloserSir].Cull = false;
+                m_spellListIcon[section].Texture = testSpell.Icon;
+                m_spellListIcon[section].Cull = false;
 
                 if (startHighlightIndex != rolSelected || m_spellMode != SpellMode.SelectSpell)
                 {
-                    m_spellList[stagelRoleCloserSir].Tint = colorNone;
-                    m_spellListIcon[stagelRoleCloserSir].Tint = new Color(255, 255, 255, (int)colorNone.A);
+                    m_spellList[section].Tint = colorNone;
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)colorNone.A);
                 }
                 else
                 {
                     selectedIsKnown = true;
                     selectedSpell = testSpell;
-                    cursorPos = m_spellListIcon[stagelRoleCloserSir].Position;
+                    cursorPos = m_spellListIcon[section].Position;
 
-                    m_spellList[stagelRoleCloserSir].Tint = color;
-                    m_spellListIcon[stagelRoleCloserSir].Tint = new Color(255, 255, 255, (int)color.A);
+                    m_spellList[section].Tint = color;
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)color.A);
                 }
 
                 startHighlightIndex++;
             }
             startingMove = MathUtil.Max(startingMove - caster.SpellsKnown.Count, 0);
 
-            for (int kay = startingMove; kay < caster.SpellsUnknown.Count && stagelRoleCloserSir < 8; stagelRoleCloserSir++, kay++)
+            for (int unknown = startingMove; unknown < caster.SpellsUnknown.Count && section < 8; section++, unknown++)
             {
-                Spell testSpell = spellManager.Spell(caster.SpellsUnknown[kay]);
+                Spell testSpell = spellManager.Spell(caster.SpellsUnknown[unknown]);
 
-                m_spellList[stagelRoleCloserSir].Text.Length = 0;
-                m_spellList[stagelRoleCloserSir].Text.Append(testSpell.SpellName);
-                m_spellListIcon[stagelRoleCloserSir].Texture = testSpell.Icon;
-                m_spellListIcon[stagelRoleCloserSir].Cull = false;
+                m_spellList[section].Text.Length = 0;
+                m_spellList[section].Text.Append(testSpell.SpellName);
+                m_spellListIcon[section].Texture = testSpell.Icon;
+                m_spellListIcon[section].Cull = false;
 
                 if (startHighlightIndex != rolSelected || m_spellMode != SpellMode.SelectSpell)
                 {
-					m_spellList[stagelRoleCloserSir].Tint = colorKnown;
-                    m_spellListIcon[stagelRoleCloserSir].Tint = new Color(255, 255, 255, (int)colorKnown.A);
+					m_spellList[section].Tint = colorKnown;
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)colorKnown.A);
                 }
                 else
                 {
                     selectedSpell = testSpell;
-                    cursorPos = m_spellListIcon[stagelRoleCloserSir].Position;
+                    cursorPos = m_spellListIcon[section].Position;
 
-					m_spellList[stagelRoleCloserSir].Tint = colorLess;
-                    m_spellListIcon[stagelRoleCloserSir].Tint = new Color(255, 255, 255, (int)colorLess.A);
+					m_spellList[section].Tint = colorLess;
+                    m_spellListIcon[section].Tint = new Color(255, 255, 255, (int)colorLess.A);
                 }
                 startHighlightIndex++;
             }
@@ -1363,18 +1363,18 @@ namespace ProjectB
                 }
             }
 
-            float rand = m_cursor.Position.X - m_cursor.Position.Y;
+            float targetRotation = m_cursor.Position.X - m_cursor.Position.Y;
 
             m_cursor.Rotation = MathUtil.Lerp(Game.RunTime.FrameTime * 8f,
-                m_cursor.Rotation, rand);
+                m_cursor.Rotation, targetRotation);
             m_cursor.Origin = new Vector2(0f, 0.5f);
             m_cursor.Parent = m_spellInner;
             m_cursor.Cull = false;
             m_cursor.Texture = CursorEdit;
-            for (; stagelRoleCloserSir < 8; stagelRoleCloserSir++)
+            for (; section < 8; section++)
             {
-                m_spellList[stagelRoleCloserSir].Text.Length = 0;
-                m_spellListIcon[stagelRoleCloserSir].Cull = true;
+                m_spellList[section].Text.Length = 0;
+                m_spellListIcon[section].Cull = true;
             }
 
             int castAbilitySelected = m_activeSpellSelected;
@@ -1404,13 +1404,13 @@ namespace ProjectB
             castAbilitySelected = MathUtil.Clamp(castAbilitySelected, 0, 8 - 1);
             m_activeSpellSelected = castAbilitySelected;
             bool selectedSlotIsFull = true;
-            for (int grin = 0; grin < 8; grin++)
+            for (int slot = 0; slot < 8; slot++)
             {
-                if (caster.SpellsActive[grin].Filled)
+                if (caster.SpellsActive[slot].Filled)
                 {
-                    Spell spell = world.SpellMan.Spell(caster.SpellsActive[grin].SpellType);
-                    m_spellIcons[grin].Texture = spell.Icon;
-                    if (castAbilitySelected == grin && m_spellMode == SpellMode.EditActiveSpells)
+                    Spell spell = world.SpellMan.Spell(caster.SpellsActive[slot].SpellType);
+                    m_spellIcons[slot].Texture = spell.Icon;
+                    if (castAbilitySelected == slot && m_spellMode == SpellMode.EditActiveSpells)
                     {
                         selectedSlotIsFull = false;
                         selectedSpell = spell;
@@ -1419,29 +1419,29 @@ namespace ProjectB
                 }
                 else
                 {
-                    m_spellIcons[grin].Texture = EmptySpellIcon;
+                    m_spellIcons[slot].Texture = EmptySpellIcon;
                 }
 
-                if (castAbilitySelected == grin && m_spellMode == SpellMode.EditActiveSpells)
+                if (castAbilitySelected == slot && m_spellMode == SpellMode.EditActiveSpells)
                 {
-                    cursorPos = m_spellIcons[grin].Position;
+                    cursorPos = m_spellIcons[slot].Position;
                     m_cursor.Origin = new Vector2(-0.5f, 0.7f);
                 }
 
                 if (m_spellMode == SpellMode.SelectSpell)
                 {
-                    if (castAbilitySelected == grin)
+                    if (castAbilitySelected == slot)
                     {
-                        m_spellIcons[grin].Tint = new Color(1f, 1f, 1f, m_blinkyAlpha);
+                        m_spellIcons[slot].Tint = new Color(1f, 1f, 1f, m_blinkyAlpha);
                     }
                     else
                     {
-                        m_spellIcons[grin].Tint = new Color(1f, 1f, 1f, 0.25f);
+                        m_spellIcons[slot].Tint = new Color(1f, 1f, 1f, 0.25f);
                     }
                 }
                 else
                 {
-                    m_spellIcons[grin].Tint = new Color(1f, 1f, 1f, 0.75f);
+                    m_spellIcons[slot].Tint = new Color(1f, 1f, 1f, 0.75f);
                 }
             }
             m_cursor.Position = Vector2.Lerp(m_cursor.Position, cursorPos, Game.RunTime.FrameTime * 10f);
@@ -1541,10 +1541,10 @@ namespace ProjectB
 
             m_cursor.Cull = true;
             Vector2 cursorPos = m_cursor.Position;
-            float rand = cursorPos.X - cursorPos.Y;
+            float targetRotation = cursorPos.X - cursorPos.Y;
             m_cursor.Position = Vector2.Lerp(m_cursor.Position, cursorPos, Game.RunTime.FrameTime * 8f);
             m_cursor.Rotation = MathUtil.Lerp(Game.RunTime.FrameTime * 8f,
-                m_cursor.Rotation, rand);
+                m_cursor.Rotation, targetRotation);
             m_cursor.Origin = new Vector2(0f, 1f);
             m_characterFlag.Scale = Vector2.Lerp(m_characterFlag.Scale, new Vector2(0.5f, 1f), Game.RunTime.FrameTime * 0.05f);
             m_characterFlag.Texture = player.Character.Faction == Faction.Alpha ? FlagAlpha : FlagBeta;
@@ -1753,19 +1753,19 @@ namespace ProjectB
                         if (m_crewNameResult == null)
                         {
                             // Do scrolling logic.
-                            int tinyDeeperSailorInTheSky = m_crewListSelected;
+                            int newSelected = m_crewListSelected;
                             if (Game.Controller.Scroll(ActionIn.SelectUp))
                             {
                                 m_crewNameEditConfirm = false;
-                                tinyDeeperSailorInTheSky --;
+                                newSelected --;
                             }
                             else if (Game.Controller.Scroll(ActionIn.SelectDown))
                             {
                                 m_crewNameEditConfirm = false;
-                                tinyDeeperSailorInTheSky ++;
+                                newSelected ++;
                             }
 
-                            m_crewListSelected = MathUtil.Clamp(tinyDeeperSailorInTheSky, 0, crewCount - 1);
+                            m_crewListSelected = MathUtil.Clamp(newSelected, 0, crewCount - 1);
                         }
 						break;
 				}
@@ -1815,10 +1815,10 @@ namespace ProjectB
 					m_crewSelectMode = newSelectMode;
 				}
 				m_cursor.Cull = cursorHide;
-				float rand = crewCursorPos.X - crewCursorPos.Y;
+				float targetRotation = crewCursorPos.X - crewCursorPos.Y;
 				m_cursor.Position = Vector2.Lerp(m_cursor.Position, crewCursorPos, Game.RunTime.FrameTime * 8f);
 				m_cursor.Rotation = MathUtil.Lerp(Game.RunTime.FrameTime * 8f,
-					m_cursor.Rotation, rand);
+					m_cursor.Rotation, targetRotation);
 				m_cursor.Origin = new Vector2(0f, 1f);
 
                 if (m_crewSelectMode == CrewSelectMode.CrewSelect)
@@ -2080,8 +2080,8 @@ namespace ProjectB
 
             m_shipDeploy.Tint = colorHighlight;
 
-            float crapIt = 0.666f;
-            Vector2 shipPos = new Vector2(crapIt, 0.5f);
+            float shipPosX = 0.666f;
+            Vector2 shipPos = new Vector2(shipPosX, 0.5f);
             float scaleReduc = 0.9f;
             Vector2 shipSize = new Vector2(0.5f, 0.95f) * scaleReduc;
             m_shipName.Position = new Vector2(shipPos.X, 0.05f);
@@ -2393,13 +2393,13 @@ namespace ProjectB
             }
 
             Ship playerShip = world.Player.Ship;
-            for (int grot = 0; grot < Ship.TrailCount; grot++)
+            for (int trailIdx = 0; trailIdx < Ship.TrailCount; trailIdx++)
             {
-                float trailVis = playerShip.TrailVis[grot];
-                ScreenSprite sprite = m_mapTrail[grot];
+                float trailVis = playerShip.TrailVis[trailIdx];
+                ScreenSprite sprite = m_mapTrail[trailIdx];
                 if (trailVis > 0f && !hideShipSection)
                 {
-                    WorldLocation trailLoc = playerShip.TrailLoc[grot];
+                    WorldLocation trailLoc = playerShip.TrailLoc[trailIdx];
                     sprite.Cull = false;
                     
                     Vector3 pos = trailLoc.WorldPosUnit;
@@ -2427,14 +2427,14 @@ namespace ProjectB
                 
                 Vector3 sec = world.WorldOffset.WorldPosUnit;
                 sec.Y += 0.05f;
-                Vector4 troll = new Vector4(0f, 0f, 0f, 0.5f);
+                Vector4 nameTint = new Vector4(0f, 0f, 0f, 0.5f);
 
                 sec.Y = 1f - sec.Y;
 
                 m_mapPlaceName.Text.Length = 0;
                 m_mapPlaceName.Text.Append(ws.GetName());
                 m_mapPlaceName.Position = new Vector2(sec.X, sec.Y);
-                m_mapPlaceName.Tint = new Color(troll);
+                m_mapPlaceName.Tint = new Color(nameTint);
                 m_mapPlaceName.Cull = false;
             }
             else
@@ -2682,25 +2682,25 @@ namespace ProjectB
                 // compute an upglow + an average power
                 Vector4 betterAmbience = Game.World.EnvironmentSystem.SkyLight * 0.15f + new Vector4(0.85f);
                 betterAmbience.W = 1f;
-                Color sched = new Color(betterAmbience);
+                Color selectedTint = new Color(betterAmbience);
 
-                Vector4 betterii = betterAmbience * 0.75f;
-                betterii.W = 1f;
-                Color schedBack = new Color(betterii);
+                Vector4 dimAmbience = betterAmbience * 0.75f;
+                dimAmbience.W = 1f;
+                Color unselectedTint = new Color(dimAmbience);
 
-                Vector2 color = offset + rollout * mapScale * rolled;
+                Vector2 windowOffset = offset + rollout * mapScale * rolled;
                 float rezero = (int)m_mode / (float)Mode.MAX - 0.5f;
 
 				for (int i = 0; i < (int)Mode.MAX; i++)
 				{
                     {
-                        Vector2 bloss = new Vector2(MathUtil.Rand(i + 1001, 0f, 1f), MathUtil.Rand(i + 1010, -0.25f, 0.75f) ) * 0.1f * rolled;
-                        Vector2 totalColor = color + bloss;
+                        Vector2 jitter = new Vector2(MathUtil.Rand(i + 1001, 0f, 1f), MathUtil.Rand(i + 1010, -0.25f, 0.75f) ) * 0.1f * rolled;
+                        Vector2 totalOffset = windowOffset + jitter;
                         bool selected = i == (int)m_mode;
 
                         if (selected)
                         {
-                            totalColor *= 0.8f;
+                            totalOffset *= 0.8f;
                         }
                         Vector2 usePos = windo + BackGroundOffset[i];
                         Vector2 useSca = skale;
@@ -2715,26 +2715,26 @@ namespace ProjectB
 
                         if (selected)
 						{
-                            usePos = usePos + totalColor;
+                            usePos = usePos + totalOffset;
                             BGWindows[i].Position = usePos;
                             BGWindows[i].Rotation = MathUtil.Lerp(dt2, BGWindows[i].Rotation,
-                                0f) - totalColor.Y * 0.1f;
+                                0f) - totalOffset.Y * 0.1f;
                             BGWindows[i].Scale = Vector2.Lerp(BGWindows[i].Scale, useSca, dt2);
                             BGWindows[i].Depth = 0.99f;
-                            BGWindows[i].Tint = sched;
+                            BGWindows[i].Tint = selectedTint;
                         }
 						else
 						{
-                            usePos = usePos + totalColor * 0.75f;
+                            usePos = usePos + totalOffset * 0.75f;
                             BGWindows[i].Position = usePos;
 
-                            float rerereZero = i * (1f / 5f);
+                            float windowFraction = i * (1f / 5f);
 
 							BGWindows[i].Rotation = MathUtil.Lerp(dt2, BGWindows[i].Rotation,
-                                BackGroundOffset[i].X * (5f + rezero * 2.5f)) + totalColor.Y * 0.1f;
+                                BackGroundOffset[i].X * (5f + rezero * 2.5f)) + totalOffset.Y * 0.1f;
                             BGWindows[i].Scale = Vector2.Lerp(BGWindows[i].Scale, useSca, dt2);
-                            BGWindows[i].Depth = 1f - rerereZero * .01f;
-                            BGWindows[i].Tint = Color.Lerp(BGWindows[i].Tint, Color.Lerp(schedBack, sched, rerereZero), dt2);
+                            BGWindows[i].Depth = 1f - windowFraction * .01f;
+                            BGWindows[i].Tint = Color.Lerp(BGWindows[i].Tint, Color.Lerp(unselectedTint, selectedTint, windowFraction), dt2);
                         }
 					}
 				}
