@@ -1017,20 +1017,20 @@ namespace ProjectB
       Vector2 itemListScaleVec = ItemListScale * 0.8f;
       Vector2 itemSelectionListScale = ItemListScale * 1.25f;
 
-      bool c1 = m_goodsMode == GoodsState.Select;
-      bool c2 = !(m_goodsMode == GoodsState.Select);
+      bool hideTradeText = m_goodsMode == GoodsState.Select;
+      bool hideTradeTitles = !(m_goodsMode == GoodsState.Select);
 
       for(int i = 0; i < m_tradeTextAll.Count; ++i)
       {
-        m_tradeTextAll[i].Cull = c1;
+        m_tradeTextAll[i].Cull = hideTradeText;
       }
-      m_tradeTradeInTitle.Cull = c2;
-      m_tradePurchaseTitle.Cull = c2;
+      m_tradeTradeInTitle.Cull = hideTradeTitles;
+      m_tradePurchaseTitle.Cull = hideTradeTitles;
 
-      float bleh = 0.1f;
+      float selectionFalloff = 0.1f;
       if(m_goodsMode == GoodsState.TradeIn | m_goodsMode == GoodsState.Purchase)
       {
-        bleh = 2f;
+        selectionFalloff = 2f;
       }
 
       bool PriceListCull = !(m_goodsMode == GoodsState.Select);
@@ -1040,14 +1040,14 @@ namespace ProjectB
 
         Vector2 Scale = ItemListScale;
 
-        float Biassss = 0f;
+        float selectionBias = 0f;
         if(PriceListCull)
         {
-          Biassss = 1 - MathUtil.Saturate(MathUtil.Abs((float)(i - (int)m_tradeItemSelected)) * bleh);
-          Biassss *= Biassss;
-          Biassss = 1 - (Biassss * Biassss);
+          selectionBias = 1 - MathUtil.Saturate(MathUtil.Abs((float)(i - (int)m_tradeItemSelected)) * selectionFalloff);
+          selectionBias *= selectionBias;
+          selectionBias = 1 - (selectionBias * selectionBias);
 
-          Scale = Vector2.Lerp(itemSelectionListScale, itemListScaleVec, Biassss);
+          Scale = Vector2.Lerp(itemSelectionListScale, itemListScaleVec, selectionBias);
           Scale = Vector2.Lerp(m_tradeItemListText[i].Scale, Scale, Bias);
         }
 
@@ -1062,8 +1062,8 @@ namespace ProjectB
           TradeInPriceTint = new Color(0f, 0f, 0f, 0.25f);
         }
 
-        PurchasePriceTint = Color.Lerp(PurchasePriceTint, new Color(0f, 0f, 0f, 0.25f), Biassss * 0.25f);
-        TradeInPriceTint = Color.Lerp(TradeInPriceTint, new Color(0f, 0f, 0f, 0.25f), Biassss * 0.25f);
+        PurchasePriceTint = Color.Lerp(PurchasePriceTint, new Color(0f, 0f, 0f, 0.25f), selectionBias * 0.25f);
+        TradeInPriceTint = Color.Lerp(TradeInPriceTint, new Color(0f, 0f, 0f, 0.25f), selectionBias * 0.25f);
 
         m_tradePurchsePriceList[i].Tint = PurchasePriceTint;
         m_tradeTradeInPriceList[i].Tint = TradeInPriceTint;
@@ -1078,16 +1078,16 @@ namespace ProjectB
         m_tradeItemListText[(int)m_tradeItemSelected].Tint = m_selectColor;
       }
 
-      Color x49 = Palette.Inactive;
-      x49.A = (byte)((int)(TIAlpha * 0.5f * 255));
+      Color tradeInAmountTint = Palette.Inactive;
+      tradeInAmountTint.A = (byte)((int)(TIAlpha * 0.5f * 255));
 
-      Color x50 = Palette.Inactive;
-      x50.A = (byte)((int)(PAlpha * 0.5f * 255));
+      Color purchaseAmountTint = Palette.Inactive;
+      purchaseAmountTint.A = (byte)((int)(PAlpha * 0.5f * 255));
 
       for(int i = 0; i < TradeAmounts.Length; ++i)
       {
-        m_tradeTradeInAmounts[i].Tint = x49;
-        m_tradePurchaseAmounts[i].Tint = x50;
+        m_tradeTradeInAmounts[i].Tint = tradeInAmountTint;
+        m_tradePurchaseAmounts[i].Tint = purchaseAmountTint;
       }
 
       for(int i = 0; i < 8; ++i)
@@ -1135,27 +1135,27 @@ namespace ProjectB
     {
       float scaleAlphaOut = runTime.FrameTime * 6f;
 
-      float hmm = m_scaleIn;
+      float scaleIn = m_scaleIn;
 
       if(Paused)
       {
-        if(hmm - scaleAlphaOut > 0)
-          hmm -= scaleAlphaOut;
+        if(scaleIn - scaleAlphaOut > 0)
+          scaleIn -= scaleAlphaOut;
         else
         {
-          hmm = 0f;
+          scaleIn = 0f;
           Hidden = true;
         }
       }
       else
       {
-        if(hmm + scaleAlphaOut < 1)
-          hmm += scaleAlphaOut;
+        if(scaleIn + scaleAlphaOut < 1)
+          scaleIn += scaleAlphaOut;
         else
-          hmm = 1f;
+          scaleIn = 1f;
       }
 
-      m_scaleIn = hmm;
+      m_scaleIn = scaleIn;
 
       if(!Hidden)
       {
@@ -1176,10 +1176,10 @@ namespace ProjectB
         BGWindow.Scale = bgScale;
         BGWindow.Depth = 1f;
 
-        float t6 = runTime.FrameTime * 8f;
+        float bgLerp = runTime.FrameTime * 8f;
 
-        BGWindow.Rotation = MathUtil.Lerp(t6, BGWindow.Rotation, 0f);
-        BGWindow.Scale = Vector2.Lerp(BGWindow.Scale, bgScale, t6);
+        BGWindow.Rotation = MathUtil.Lerp(bgLerp, BGWindow.Rotation, 0f);
+        BGWindow.Scale = Vector2.Lerp(BGWindow.Scale, bgScale, bgLerp);
         BGWindow.Depth = 0.99f;
         BGWindow.Tint = Color.White;
 

@@ -778,9 +778,9 @@ namespace ProjectB
                 {
                     Vector3 townUp = Vector3.Transform(Vector3.UnitY, World.CurrentSector.Town.TownRot);
 
-                    Vector3 towKDir = destPos - (World.CurrentSector.Town.TownPos + townUp * MaxZoomHeight);
+                    Vector3 townDir = destPos - (World.CurrentSector.Town.TownPos + townUp * MaxZoomHeight);
 
-                    if (Vector3.Dot(townUp, towKDir) < 0)
+                    if (Vector3.Dot(townUp, townDir) < 0)
                     {
                         extraHeight = 12;
                     }

@@ -138,11 +138,11 @@ namespace ProjectB
 	                                    
 	                                    var angle = MathUtil.CreateRotation( ref dir, Vector3.UnitZ );
 										var selfAngle = instance.Spatial.Rotation;
-	                                    var radius = instance.Spatial.Rotation;
-	                                        radius.Conjugate();
-	                                        angle *= radius;
+	                                    var invRotation = instance.Spatial.Rotation;
+	                                        invRotation.Conjugate();
+	                                        angle *= invRotation;
 
-	                                    var localDir = Vector3.Transform( dir, radius );
+	                                    var localDir = Vector3.Transform( dir, invRotation );
 	                                    
 	                                    if (instanceShip!=null)
 	                                    {
@@ -197,11 +197,11 @@ namespace ProjectB
 	                                    
 	                                    var angle = MathUtil.CreateRotation( ref dir, Vector3.UnitZ );
 										var selfAngle = instance.Spatial.Rotation;
-	                                    var radius = instance.Spatial.Rotation;
-	                                        radius.Conjugate();
-	                                        angle *= radius;
+	                                    var invRotation = instance.Spatial.Rotation;
+	                                        invRotation.Conjugate();
+	                                        angle *= invRotation;
 	                                    
-	                                    var localDir = Vector3.Transform( dir, radius );
+	                                    var localDir = Vector3.Transform( dir, invRotation );
 	                                    
 	                                    if (instanceShip!=null)
 	                                    {
@@ -250,20 +250,20 @@ namespace ProjectB
 	                            case SpellType.SmallArms:
 	                                {
 	                                    var intensity = spell.Intensity * 35;
-	                                    var totalDamage = 0;
-	                                    	var damageDone = attackable.TakeInfantryDamage( side, intensity, out totalDamage);
+	                                    var damagedBox = 0;
+	                                    	var damageDone = attackable.TakeInfantryDamage( side, intensity, out damagedBox);
 	                                    	var minorDamage = attackable.TakePhysicalDamage( side, intensity * 0.1f );
 	                                    
 	                                    if (instanceShip!=null)
 	                                    {
-		                                    world.EffectsNetHandler.CreateFX(EffectsNetworkHandler.FXC_ShipImpactRifle, instance,  (uint)totalDamage); 
+		                                    world.EffectsNetHandler.CreateFX(EffectsNetworkHandler.FXC_ShipImpactRifle, instance,  (uint)damagedBox); 
 										}
 	                                    else if (building!=null)
 	                                    {
 		                                    var selfAngle = instance.Spatial.Rotation;
-	                                        var radius = instance.Spatial.Rotation;
-	                                            radius.Conjugate();
-	                                        var localDir = Vector3.Transform( dir, radius );
+	                                        var invRotation = instance.Spatial.Rotation;
+	                                            invRotation.Conjugate();
+	                                        var localDir = Vector3.Transform( dir, invRotation );
 	                                        localDir *= building.Prop.Bound.Radius;
 	                                        
 		                                    world.EffectsNetHandler.CreateFX(EffectsNetworkHandler.FXC_ShipImpactRifle, instance, localDir, selfAngle ); 

@@ -192,8 +192,8 @@ namespace ProjectB
                                 Quaternion rot = MathUtil.CreateRotation(ref distance, Vector3.UnitZ);
                                 float towDmg = building.DamageCannonScale * levelScaler;
                                 float towHitChance = building.HitChance(towNestType);
-                                float cathit = SpellProcessor.CalcHitChance(towNestType, distanceLength, playerI.BaseDodgePercent);
-                                float totalHit = towHitChance * cathit * (levelScaler * 0.25f + 0.75f);
+                                float rangeHitChance = SpellProcessor.CalcHitChance(towNestType, distanceLength, playerI.BaseDodgePercent);
+                                float totalHit = towHitChance * rangeHitChance * (levelScaler * 0.25f + 0.75f);
                                 bool hit = MathUtil.Rand(0f, 1f) < totalHit;
                                 if (towNestType == NestType.Cannon)
                                 {
@@ -541,15 +541,15 @@ namespace ProjectB
         public static void Import(BinaryReader br, Town[] towns)
         {
 
-            int removeIdx = (int)br.ReadUInt16();
+            int townIdx = (int)br.ReadUInt16();
             int count = 0;
-            while (removeIdx != 1337)
+            while (townIdx != 1337)
             {
-                if (removeIdx >= towns.Length)
+                if (townIdx >= towns.Length)
                 {
                     break;
                 }
-                Town town = towns[removeIdx];
+                Town town = towns[townIdx];
                 town.TownSubjugated = br.ReadBoolean();
                 List<Building> buildings = town.TargetBuildings;
                 int bmax = buildings.Count;
@@ -565,7 +565,7 @@ namespace ProjectB
                     spell.Type = (SpellType)br.ReadByte();
                     town.SpellsActive.PushBack(spell);
                 }
-                removeIdx = br.ReadUInt16();
+                townIdx = br.ReadUInt16();
                 count++;
             }
         }

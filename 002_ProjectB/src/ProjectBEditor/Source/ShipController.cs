@@ -137,8 +137,8 @@ namespace ProjectB
         {
             float aliveScale = 4;
 
-            Vector3 vel = ship.Location.PositionInSection;
-            Vector3 pos = vel;
+            Vector3 startPos = ship.Location.PositionInSection;
+            Vector3 pos = startPos;
             Vector3 forward = ship.Spatial.Forward;
             Vector3 right = ship.Spatial.Right;
             Quaternion rot = ship.Spatial.Rotation;
@@ -460,9 +460,9 @@ namespace ProjectB
             MathUtil.Normalize(ref newAngularAverage);
             float averageAngularLinear = (newAngularVelocity.Length() + ship.AngularVelocity.Length()) * 0.5f;
             ship.AngularVelocity = newAngularVelocity;
-            Quaternion angularRotAoclRot = Quaternion.CreateFromAxisAngle(newAngularAverage, frameTime * averageAngularLinear);
+            Quaternion angularRot = Quaternion.CreateFromAxisAngle(newAngularAverage, frameTime * averageAngularLinear);
             Quaternion zRotSpaceAccelRot = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, torque);
-            Quaternion transformFinal = ship.Spatial.Rotation * angularRotAoclRot * zRotSpaceAccelRot;
+            Quaternion transformFinal = ship.Spatial.Rotation * angularRot * zRotSpaceAccelRot;
             ship.Spatial.Rotation = transformFinal;
 
             // Set velocity from acceleration
@@ -511,8 +511,8 @@ namespace ProjectB
                 ship.Dockable(world) ||
                 ship.Beachable(world)))
             {
-                pos.X = vel.X;
-                pos.Y = vel.Y;
+                pos.X = startPos.X;
+                pos.Y = startPos.Y;
             }
             ship.Location.PositionInSection = pos;
             ship.Location.RecalculateSectionBasedUponPosition();

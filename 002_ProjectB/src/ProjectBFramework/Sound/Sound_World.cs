@@ -53,8 +53,8 @@ namespace ProjectB
 			float velPct = MathUtil.Lerp(runTime.FrameTime, m_shipSpeedPersist, MathUtil.Abs(world.Player.Ship.VelocityPercent));
 			m_shipSpeedPersist = velPct;
 
-			const float okay = 0.4f;
-			float vol = okay;
+			const float baseVolume = 0.4f;
+			float vol = baseVolume;
 
 			if (world.Player.Ship.State == ShipState.Exploring || world.Player.Ship.State == ShipState.Docked)
 			{

@@ -505,16 +505,16 @@ namespace ProjectB
 			for (int i = 0; i < vertCount; i++) {
 				Vector3	position = vertInfos[i].VertPos;
 				int index = vertInfos[i].Idx;
-				float poohhh = GetHeightSimulated(position.X, position.Y);
-				m_vertPositions[index].Z += poohhh;
+				float simulatedHeight = GetHeightSimulated(position.X, position.Y);
+				m_vertPositions[index].Z += simulatedHeight;
 			}
 		}
 
 		public void SetFarDefaults(VertToUpdate[] vertInfos, int vertCount)
 		{
 			float wh = m_localInfo.outerWaveHeight;
-			Vector3 wvaliewSpace = WaterCamera.Position;
-			wvaliewSpace.Z = 0.0f;
+			Vector3 viewPos = WaterCamera.Position;
+			viewPos.Z = 0.0f;
 			for (int i = 0; i < vertCount; i++) {
 				VertToUpdate vertInfo = vertInfos[i];
 				Vector3 position = vertInfo.VertPos;
@@ -523,9 +523,9 @@ namespace ProjectB
 				float farFade = vertInfo.FarDistInterp;
 				float harborIntensity = m_harborIntensitiesInv[index];
 				if (farFade > 1.0f) {
-					Vector3 ra = position - wvaliewSpace;
+					Vector3 ra = position - viewPos;
 					ra *= 1.0f + 2.0f * (farFade - 1.0f);
-					position = position * (1.0f - harborIntensity) + (wvaliewSpace + ra) * harborIntensity;
+					position = position * (1.0f - harborIntensity) + (viewPos + ra) * harborIntensity;
 				}
 				position.Z = wh * harborIntensity;
 				m_vertPositions[index] = position;

@@ -154,7 +154,7 @@ namespace ProjectB
             m_paperRuffleSnd = game.Strings.Add("snd_paper");
             m_writeSnd = game.Strings.Add("snd_write");
 
-            FontGroup pData = Palette.Font;
+            FontGroup fontGroup = Palette.Font;
             
             for (int idx = 0; idx < (int)Modes.MAX; ++idx)
             {
@@ -183,7 +183,7 @@ namespace ProjectB
             ss.Parent = BGWindow;
             InnerWindow = ss;
 
-            ScreenText text = new ScreenText(pData);
+            ScreenText text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.3f, 0.12f);
             text.Position = new Vector2(0.4f, 0.3333f);
@@ -192,7 +192,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_selectShipLoadout = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(1, 0.6f) * m_selectShipLoadout.Scale;
             text.Position = (m_selectShipLoadout.Position + new Vector2(0, m_selectShipLoadout.Scale.Y * 0.75f));
@@ -201,7 +201,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_selectShipLoadoutDesc = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.3f, 0.12f);
             text.Position = new Vector2(0.666f, 0.6666f);
@@ -210,7 +210,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_selectShipBuy = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(1, 0.6f) * m_selectShipBuy.Scale;
             text.Position = (m_selectShipBuy.Position + new Vector2(0, m_selectShipBuy.Scale.Y * 0.75f));
@@ -338,7 +338,7 @@ namespace ProjectB
             m_shipSelectModeOutline[(int)ShipSelectMode.NestCrewSelection].Parent = ss.Parent;
             m_shipSelectModeOutline[(int)ShipSelectMode.NestCrewSelection].Cull = false;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.3f, 0.07f);
             text.Position = m_shipCurrentNestCrew.Position + new Vector2(0, m_shipCurrentNestCrew.Scale.Y);
@@ -347,7 +347,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_shipCurrentNestCrewText = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.3f, 0.06f);
             text.Position = m_shipCurrentNestCrew.Position + new Vector2(0, m_shipCurrentNestCrew.Scale.Y + m_shipCurrentNestCrewText.Scale.Y);
@@ -357,7 +357,7 @@ namespace ProjectB
             m_shipCurrentNestCrewTextDesc = text;
 
             // Ship cargo list
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Right;
             text.Scale = new Vector2(0.3f, 0.9f);
             text.Position = new Vector2(0.9f, 0.05f);
@@ -366,7 +366,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_shipCargoList = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Right;
             text.Scale = new Vector2(0.3f, 0.9f);
             text.Position = new Vector2(0.95f, 0.05f);
@@ -399,7 +399,7 @@ namespace ProjectB
                 ss.Parent = InnerWindow;
                 ss.Origin = new Vector2(0.5f, 0.5f);
 
-                text = new ScreenText(pData);
+                text = new ScreenText(fontGroup);
                 text.Alignment = ScreenText.Justification.Center;
                 text.Scale = new Vector2(0.2f, 0.06f);
                 ss.Depth = 0.6f;
@@ -408,7 +408,7 @@ namespace ProjectB
                 m_nestCrewName.Add(text);
             }
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.2f, 0.055f);
             text.Position = new Vector2(0.15f, 0.22f);
@@ -417,7 +417,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_shipClass = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.25f, 0.085f);
             text.Position = new Vector2(0.15f, 0.15f);
@@ -432,7 +432,7 @@ namespace ProjectB
             m_shipSelectModeOutline[(int)ShipSelectMode.ShipName].Depth = text.Depth;
             m_shipSelectModeOutline[(int)ShipSelectMode.ShipName].Cull = false;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.3f, 0.16f);
             text.Position = new Vector2(0.15f, 0.8f);
@@ -449,8 +449,8 @@ namespace ProjectB
 
             //   -- BUY
             
-            text = new ScreenText(pData);
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Position = new Vector2(0.8f, 0.3f);
             text.Scale = new Vector2(0.4f, 0.075f);
@@ -458,7 +458,7 @@ namespace ProjectB
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyName[(int)BuyOptions.Ship] = text;
 
-            text = new ScreenText (pData);
+            text = new ScreenText (fontGroup);
             text.Text.Append("Cannon");
             text.Alignment = ScreenText.Justification.Center;
             text.Position = new Vector2(0.8f, 0.3f);
@@ -466,7 +466,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyName[(int)BuyOptions.Cannon] = text;
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Text.Append("Bombard");
             text.Alignment = ScreenText.Justification.Center;
             text.Position = new Vector2(0.8f, 0.3f);
@@ -474,7 +474,7 @@ namespace ProjectB
             text.Parent = InnerWindow;
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyName[(int)BuyOptions.Artillery] = text;
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Text.Append("Hull Plating");
             text.Alignment = ScreenText.Justification.Center;
             text.Position = new Vector2(0.8f, 0.3f);
@@ -483,7 +483,7 @@ namespace ProjectB
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyName[(int)BuyOptions.Armor] = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Position = new Vector2(0.8f, 0.375f);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.4f, 0.075f);
@@ -491,7 +491,7 @@ namespace ProjectB
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyInfo = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Position = new Vector2(0.8f, 0.45f);
             text.Alignment = ScreenText.Justification.Center;
             text.Scale = new Vector2(0.4f, 0.075f);
@@ -499,7 +499,7 @@ namespace ProjectB
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyPrice = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Position = new Vector2(0.8f, 0.525f);
             text.Scale = new Vector2(0.5f, 0.06f);
@@ -507,7 +507,7 @@ namespace ProjectB
             m_screenText[(int)Modes.Buy].Add(text);
             m_buyConfirmText = text;
 
-            text = new ScreenText(pData);
+            text = new ScreenText(fontGroup);
             text.Alignment = ScreenText.Justification.Center;
             text.Position = new Vector2(0.5f, 0.05f);
             text.Scale = new Vector2(0.5f, 0.07f);
@@ -626,9 +626,9 @@ namespace ProjectB
             }
             Color highlightedColor = Palette.SelectColor(Game.Controller.Held(ActionIn.Activate));
 
-            Vector2 nminmax = new Vector2(0.3f, 0.12f);
-            Vector2 desiredScaleSelectShipLoad = nminmax;
-            Vector2 desiredScaleSelectShipBuy = nminmax;
+            Vector2 baseScale = new Vector2(0.3f, 0.12f);
+            Vector2 desiredScaleSelectShipLoad = baseScale;
+            Vector2 desiredScaleSelectShipBuy = baseScale;
             float rad = runTime.FrameTime * 4;
 
             if (new_modeSelect != m_modeSelect)
@@ -812,14 +812,14 @@ namespace ProjectB
 
             Color highlightedColor = Palette.SelectColor(Game.Controller.Pushed(ActionIn.Activate));
 
-            Vector2 nminmax = new Vector2(0.4f, 0.075f);
+            Vector2 baseScale = new Vector2(0.4f, 0.075f);
             float buyIconPosY = 0.333f;
             float rad = Game.RunTime.FrameTime * 4;
 
             for (int i = 0; i < (int)BuyOptions.MAX; ++i)
             {
                 Vector2 desiredBuyIcon = BuyIconScale;
-                Vector2 desiredScaleSelect = nminmax;
+                Vector2 desiredScaleSelect = baseScale;
 
                 if ((BuyOptions)i == m_buyMode)
                 {
