@@ -167,16 +167,16 @@ namespace ProjectB
 				try
 				{
 					// sector persistent state
-					string sectorFilename = "profile.sav";
+					string profileFilename = "profile.sav";
 					
 					try
 					{
 						// try to clean out any older data
-						if (container.FileExists(sectorFilename))
-							container.DeleteFile(sectorFilename);
+						if (container.FileExists(profileFilename))
+							container.DeleteFile(profileFilename);
 							
 						// try to open the new data
-						Stream stream = container.CreateFile(sectorFilename);
+						Stream stream = container.CreateFile(profileFilename);
 
 						// try to write the new data
 						if (stream != null)
@@ -191,8 +191,8 @@ namespace ProjectB
 						//whatever we do, try to delete this main chunk
 						try
 						{
-							if (container.FileExists(sectorFilename))
-								container.DeleteFile(sectorFilename);
+							if (container.FileExists(profileFilename))
+								container.DeleteFile(profileFilename);
 						}
 						catch
 						{
@@ -238,14 +238,14 @@ namespace ProjectB
 			if (container != null)
 			{
 				// check for file
-				string sectorFilename = "profile.sav";
-				if (!container.FileExists(sectorFilename))
+				string profileFilename = "profile.sav";
+				if (!container.FileExists(profileFilename))
 				{
 					container.Dispose();
 					return false;
 				}
 
-				Stream stream = container.OpenFile(sectorFilename, FileMode.Open);
+				Stream stream = container.OpenFile(profileFilename, FileMode.Open);
 				bool retVal = false;
 				if (stream != null)
 				{

@@ -531,7 +531,7 @@ namespace ProjectB
         public void ProcessIncoming(RunTime runTime, World world)
         {
             DateTime timeNow = runTime.HostTime;
-            Faction player = world.Player.Faction;
+            Faction playerFaction = world.Player.Faction;
             // process incoming messages
             for (int i = m_incoming.Count; i>0; i--)
             {
@@ -542,7 +542,7 @@ namespace ProjectB
                     WorldLocation playerLoc = world.Player.Location;
                     Vector3 relativeSend = playerLoc.RelativePositionWrap(nextEvent.Location);
                     float relDistance = relativeSend.Length();
-                    if (nextEvent.ChatType != ChatType.FactionNear || otherCarrier.Faction == player)
+                    if (nextEvent.ChatType != ChatType.FactionNear || otherCarrier.Faction == playerFaction)
                     {
                         // has time passed, such that world.Player should see it without it being transmitted?
                         float elapsedSec = (float)(timeNow - nextEvent.Date).TotalSeconds;

@@ -11,7 +11,7 @@ namespace ProjectB
 {
     public class GameWorld : GameScenario
     {
-        const float m_sunDistance = 10000;
+        const float SunDistance = 10000;
 
         const float SunScale1 = 500;
         const float SunScale2 = 550;
@@ -95,7 +95,7 @@ namespace ProjectB
             m_world = world;
             m_hud = new HudOverlay(game);
 
-            Vector3 sundir = new Vector3(m_sunDistance, 0, m_sunDistance);
+            Vector3 sundir = new Vector3(SunDistance, 0, SunDistance);
             m_skyLight = new Light(sundir, 2 * sundir.LengthSquared());
             m_skyLight.Hue = new Color(1, 1, 0.8f);
             m_sunReflect = new Light(sundir, 2 * sundir.LengthSquared());
@@ -233,7 +233,7 @@ namespace ProjectB
             m_skyLight.Intensity = 1;
             m_sunReflect.Intensity = sunColor.W * 0.5f;
 
-            Vector3 sunPos = sunDir * m_sunDistance;
+            Vector3 sunPos = sunDir * SunDistance;
 
             m_skySun.Spatial.Position = sunPos * 0.97f;
             m_skySun2.Spatial.Position = sunPos * 0.96f;
@@ -266,7 +266,7 @@ namespace ProjectB
             this.m_skySun3.Spatial.Scale = new Vector3(glow * (float)MathUtil.Lerp(ft,
                 this.m_skySun3.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 100));
 
-            Vector3 moonPos = moonDir * m_sunDistance * 0.33f;
+            Vector3 moonPos = moonDir * SunDistance * 0.33f;
             Vector3 moonScale = new Vector3(200);
             m_moon.Spatial.Scale = moonScale;
             m_moon.Spatial.Position = moonPos * 0.94f;

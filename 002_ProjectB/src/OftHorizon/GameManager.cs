@@ -549,11 +549,11 @@ namespace ProjectB
             }
         }
 
-        public IAsyncResult StartShowKeyboard(string str1, string str2, string defaultText)
+        public IAsyncResult StartShowKeyboard(string title, string description, string defaultText)
         {
             PlayerIndex idx = PlayerIndex.One;
             idx = Controller.Master;
-            return Microsoft.Xna.Framework.GamerServices.Guide.BeginShowKeyboardInput(idx, str1, str2, defaultText, null, null);
+            return Microsoft.Xna.Framework.GamerServices.Guide.BeginShowKeyboardInput(idx, title, description, defaultText, null, null);
         }
 
         public string GetKeyboardResult(IAsyncResult result, int maxChars)
@@ -575,7 +575,7 @@ namespace ProjectB
             return text;
         }
 
-        public string ShowKeyboard(string str1, string str2, string defaultText, int maxChars)
+        public string ShowKeyboard(string title, string description, string defaultText, int maxChars)
         {
             string ret = "";
 
@@ -585,7 +585,7 @@ namespace ProjectB
 
             try
             {
-                result = Microsoft.Xna.Framework.GamerServices.Guide.BeginShowKeyboardInput(idx, str1, str2, defaultText, null, null);
+                result = Microsoft.Xna.Framework.GamerServices.Guide.BeginShowKeyboardInput(idx, title, description, defaultText, null, null);
 
                 if (result != null)
                 {

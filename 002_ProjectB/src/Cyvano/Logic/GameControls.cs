@@ -39,7 +39,7 @@ namespace ProjectB
         /// <returns></returns>
         private static Button[][][] SetButtons()
         {
-            Button[][][] mainTemp =
+            Button[][][] buttonSettings =
             {
                 // 0
                 new Button[][]
@@ -257,13 +257,13 @@ namespace ProjectB
                 }
             };
 
-            for (int s = 0; s < mainTemp.Length; s++)
+            for (int s = 0; s < buttonSettings.Length; s++)
             {
-                if (mainTemp[s] == null)
-                    mainTemp[s] = new Button[0][];
+                if (buttonSettings[s] == null)
+                    buttonSettings[s] = new Button[0][];
             }
 
-            return mainTemp;
+            return buttonSettings;
         }
 
         /// <summary>

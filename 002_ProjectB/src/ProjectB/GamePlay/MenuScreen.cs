@@ -687,9 +687,9 @@ namespace ProjectB
 
         public void UpdateOptions(RunTime runTime)
         {
-            int oldOptionMode = (int)m_optionMode;
+            int optionIndex = (int)m_optionMode;
             float volumeChange = 0f;
-            bool cameraLock = false;
+            bool togglePressed = false;
             
             if (Game.Controller.Scroll(ActionIn.SelectRight))
             {
@@ -706,11 +706,11 @@ namespace ProjectB
             }
             else if (Game.Controller.Scroll(ActionIn.SelectDown))
             {
-                oldOptionMode++;
+                optionIndex++;
             }
             else if (Game.Controller.Scroll(ActionIn.SelectUp))
             {
-                oldOptionMode--;
+                optionIndex--;
             }
 
             if (m_optionMode == OptionMode.CameraLock ||
@@ -720,11 +720,11 @@ namespace ProjectB
                     Game.Controller.Use(ActionIn.SelectRight) ||
                     Game.Controller.Use(ActionIn.SelectLeft))
                 {
-                    cameraLock = true;
+                    togglePressed = true;
                 }
             }
 
-            m_optionMode = (OptionMode)MathUtil.Clamp(oldOptionMode, 0, ((int)OptionMode.MAX - 1));
+            m_optionMode = (OptionMode)MathUtil.Clamp(optionIndex, 0, ((int)OptionMode.MAX - 1));
 
             // highlight current option
             Vector2 scale = new Vector2(0.5f, 0.075f);
@@ -786,7 +786,7 @@ namespace ProjectB
                 case OptionMode.CameraLock:
                     {
                         if (volumeChange * volumeChange > 0.001f ||
-                            cameraLock)
+                            togglePressed)
                         {
                             Game.GameSettings.CameraForwardLock = !Game.GameSettings.CameraForwardLock;
                         }
@@ -794,7 +794,7 @@ namespace ProjectB
                 case OptionMode.InvertControl:
                     {
                         if (volumeChange * volumeChange > 0.001f ||
-                            cameraLock)
+                            togglePressed)
                         {
                             Game.GameSettings.InvertController = !Game.GameSettings.InvertController;
                         }
@@ -802,7 +802,7 @@ namespace ProjectB
                 case OptionMode.HelpText:
                     {
                         if (volumeChange * volumeChange > 0.001f ||
-                            cameraLock)
+                            togglePressed)
                         {
                             Game.GameSettings.ShowHelpText = !Game.GameSettings.ShowHelpText;
                         }
@@ -821,14 +821,14 @@ namespace ProjectB
             m_option_volumeMusicSelection.Position = pos2;
             m_option_volumeMusicSelection.Tint = (m_optionMode == OptionMode.VolumeMusic) ? selectColor : deact;
 
-            Vector2 rot = m_option_sensitivitySelection.Position;
-            rot.X = Game.GameSettings.Sensitivity;
-            m_option_sensitivitySelection.Position = rot;
+            Vector2 sensitivityPos = m_option_sensitivitySelection.Position;
+            sensitivityPos.X = Game.GameSettings.Sensitivity;
+            m_option_sensitivitySelection.Position = sensitivityPos;
             m_option_sensitivitySelection.Tint = m_optionMode == OptionMode.Sensitivity ? selectColor : deact;
 
-            Vector2 rot2 = m_option_vibrationSelection.Position;
-            rot2.X = Game.GameSettings.Vibration * 0.5f;
-            m_option_vibrationSelection.Position = rot2;
+            Vector2 vibrationPos = m_option_vibrationSelection.Position;
+            vibrationPos.X = Game.GameSettings.Vibration * 0.5f;
+            m_option_vibrationSelection.Position = vibrationPos;
             m_option_vibrationSelection.Tint = m_optionMode == OptionMode.Vibration ? selectColor : deact;
 
             Vector2 light = m_option_brightnessSelection.Position;

@@ -553,33 +553,33 @@ namespace ProjectB
         {
             ProcessCombinedEffect(handle, null, position, rot);
         }
-        public void CreateFX(Handle<CombinedEffect> particleTypeHandle, Targetable instance, Vector3 position, Quaternion rot)
+        public void CreateFX(Handle<CombinedEffect> effectHandle, Targetable instance, Vector3 position, Quaternion rot)
         {
-            FXEvent ev = new FXEvent(particleTypeHandle, instance.GlobalID, position, rot);
+            FXEvent ev = new FXEvent(effectHandle, instance.GlobalID, position, rot);
             EffectsOut.PushBack(ev);
             EffectsIn.PushBack(ev);
         }
-        public void CreateFX(Handle<CombinedEffect> particleTypeHandle, Targetable instance)
+        public void CreateFX(Handle<CombinedEffect> effectHandle, Targetable instance)
         {
-            FXEvent ev = new FXEvent(particleTypeHandle, instance.GlobalID);
+            FXEvent ev = new FXEvent(effectHandle, instance.GlobalID);
             EffectsOut.PushBack(ev);
             EffectsIn.PushBack(ev);
         }
-        public void CreateFX(Handle<CombinedEffect> particleTypeHandle, Targetable instance, uint nestIdx)
+        public void CreateFX(Handle<CombinedEffect> effectHandle, Targetable instance, uint nestIdx)
         {
-            FXEvent ev = new FXEvent(particleTypeHandle, instance.GlobalID, nestIdx);
+            FXEvent ev = new FXEvent(effectHandle, instance.GlobalID, nestIdx);
             EffectsOut.PushBack(ev);
             EffectsIn.PushBack(ev);
         }
-        public void CreateFX(Handle<CombinedEffect> particleTypeHandle, ref WorldLocation loc, ref Quaternion rotation)
+        public void CreateFX(Handle<CombinedEffect> effectHandle, ref WorldLocation loc, ref Quaternion rotation)
         {
-            FXEvent ev = new FXEvent(particleTypeHandle, loc.SectionIdx, loc.PositionInSection, rotation);
+            FXEvent ev = new FXEvent(effectHandle, loc.SectionIdx, loc.PositionInSection, rotation);
             EffectsOut.PushBack(ev);
             EffectsIn.PushBack(ev);
         }
-        public void CreateFXOnSurface(Handle<CombinedEffect> particleTypeHandle, Vector3 surfaceHit)
+        public void CreateFXOnSurface(Handle<CombinedEffect> effectHandle, Vector3 surfaceHit)
         {
-            FXEvent ev = new FXEvent(particleTypeHandle, this.World.WorldOffset.SectionIdx, new Vector2(surfaceHit.X, surfaceHit.Y));
+            FXEvent ev = new FXEvent(effectHandle, this.World.WorldOffset.SectionIdx, new Vector2(surfaceHit.X, surfaceHit.Y));
             EffectsOut.PushBack(ev);
             EffectsIn.PushBack(ev);
         }

@@ -350,15 +350,15 @@ namespace ProjectB
 				botRightDir = botRightDir * (topLeftEnd.HasValue ? topLeftEnd.Value : 1.0f);
 				botLeftDir = botLeftDir * (topRightEnd.HasValue ? topRightEnd.Value : 1.0f);
 			}
-			Vector3 xvalid = cam.Direction;
-			xvalid.Z = 0.0f;
-			MathUtil.Normalize(ref xvalid);
+			Vector3 camForwardFlat = cam.Direction;
+			camForwardFlat.Z = 0.0f;
+			MathUtil.Normalize(ref camForwardFlat);
 			Vector3 wxoff = botRightDir - botLeftDir;
 			float wxleng = wxoff.Length();
 			MathUtil.Normalize(ref wxoff);
-			if (Vector3.Dot((botRightDir + botLeftDir) * 0.5f - camPos + xvalid * WATERSCALE * 2.0f, xvalid) > 0.0f) {
-				botLeftDir = (-wxoff * wxleng) * 0.5f - xvalid * WATERSCALE * 2.0f;
-				botRightDir = (wxoff * wxleng) * 0.5f - xvalid * WATERSCALE * 2.0f;
+			if (Vector3.Dot((botRightDir + botLeftDir) * 0.5f - camPos + camForwardFlat * WATERSCALE * 2.0f, camForwardFlat) > 0.0f) {
+				botLeftDir = (-wxoff * wxleng) * 0.5f - camForwardFlat * WATERSCALE * 2.0f;
+				botRightDir = (wxoff * wxleng) * 0.5f - camForwardFlat * WATERSCALE * 2.0f;
 			}
 			camPos.Z = 0.0f;
 			topRightDir.Z = 0.0f;
@@ -391,7 +391,7 @@ namespace ProjectB
 			Vector3 norm = botLeftDir - botRightDir;
 			MathUtil.Normalize(ref norm);
 			botNorm = Vector3.Cross(norm, Vector3.UnitZ);
-			Vector3 botNormOffset = xvalid * 90.0f;
+			Vector3 botNormOffset = camForwardFlat * 90.0f;
 			midPos = botNormOffset + botPos;
 			MathUtil.Snap(ref midPos, WATERSCALE, WATERSCALEINV, ref midPos);
 			int vs = 0;
@@ -406,15 +406,15 @@ namespace ProjectB
 			}
 		}
 
-		public void GenerateHarborIntensities(int m_minI, int m_maxI, int m_minJ, int m_maxJ)
+		public void GenerateHarborIntensities(int minI, int maxI, int minJ, int maxJ)
 		{
 			float[] vs = m_harborIntensitiesInv;
 			if (m_localInfo.isIsland) {
 				Vector3[] poss = m_vertPositions;
 				Vector3 close = new Vector3(m_localInfo.harborPos.X, m_localInfo.harborPos.Y, 0.0f);
-				for (int i = m_minJ; i <= m_maxJ; i++) {
+				for (int i = minJ; i <= maxJ; i++) {
 					int j = i * WATERVWIDTH;
-					for (int x = m_minI; x <= m_maxI; x++) {
+					for (int x = minI; x <= maxI; x++) {
 						int ty = x + j;
 						Vector3 dir = poss[ty] - close;
 						float distClose = dir.Length();
@@ -429,9 +429,9 @@ namespace ProjectB
 					}
 				}
 			} else {
-				for (int j = m_minJ; j <= m_maxJ; j++) {
+				for (int j = minJ; j <= maxJ; j++) {
 					int i = j * WATERVWIDTH;
-					for (int x = m_minI; x <= m_maxI; x++) {
+					for (int x = minI; x <= maxI; x++) {
 						int ty = x + i;
 						vs[ty] = 1.0f;
 					}
@@ -439,7 +439,7 @@ namespace ProjectB
 			}
 		}
 
-		public void GenerateVertInfo(VertToUpdate[] vertsToUpdate, VertToUpdate[] vertsToDefault, int m_minI, int m_maxI, int m_minJ, int m_maxJ, out int vertUpdateCount, out int vertDefaultCount)
+		public void GenerateVertInfo(VertToUpdate[] vertsToUpdate, VertToUpdate[] vertsToDefault, int minI, int maxI, int minJ, int maxJ, out int vertUpdateCount, out int vertDefaultCount)
 		{
 			vertUpdateCount = 0;
 			vertDefaultCount = 0;
@@ -454,9 +454,9 @@ namespace ProjectB
 			Vector3 leftNorm = m_leftNorm;
 			Vector3 rightPos = m_rightPos;
 			Vector3 rightNorm = m_rightNorm;
-			for (int j = m_minJ; j <= m_maxJ; j++) {
+			for (int j = minJ; j <= maxJ; j++) {
 				vtu.J = j;
-				for (int i = m_minI; i <= m_maxI; i++) {
+				for (int i = minI; i <= maxI; i++) {
 					vtu.I = i;
 					int index = i + j * WATERVWIDTH;
 					vtu.Idx = index;
@@ -471,13 +471,13 @@ namespace ProjectB
 					vtu.FarDistInterp = farDistInterp;
 					float viewDirOffsetX = vertPos.X - viewPos.X;
 					float viewDirOffsetY = vertPos.Y - viewPos.Y;
-					bool uvalidCloseToCamera = farDistInterp < 1.0f;
-					Vector3 midOff = vertPos - leftPos;
-					uvalidCloseToCamera &= (midOff.X * leftNorm.X + midOff.Y * leftNorm.Y) > 0.0f;
-					Vector3 amtOff = vertPos - rightPos;
-					uvalidCloseToCamera &= (amtOff.X * rightNorm.X + amtOff.Y * rightNorm.Y) > 0.0f;
-					uvalidCloseToCamera |= (viewDirOffsetX * viewDirOffsetX + viewDirOffsetY * viewDirOffsetY) < minDistWithoutView;
-					if (uvalidCloseToCamera) {
+					bool closeToCamera = farDistInterp < 1.0f;
+					Vector3 leftOff = vertPos - leftPos;
+					closeToCamera &= (leftOff.X * leftNorm.X + leftOff.Y * leftNorm.Y) > 0.0f;
+					Vector3 rightOff = vertPos - rightPos;
+					closeToCamera &= (rightOff.X * rightNorm.X + rightOff.Y * rightNorm.Y) > 0.0f;
+					closeToCamera |= (viewDirOffsetX * viewDirOffsetX + viewDirOffsetY * viewDirOffsetY) < minDistWithoutView;
+					if (closeToCamera) {
 						vertsToUpdate[vertUpdateCount] = vtu;
 						vertUpdateCount++;
 					} else {

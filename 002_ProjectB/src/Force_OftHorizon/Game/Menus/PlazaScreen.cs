@@ -564,14 +564,14 @@ namespace ProjectB
             else
                 m_scaleIn = 1.0f;
 
-            float altimeScale = m_blinkTime + gameTime;
-            if (altimeScale > 2.0f)
+            float newBlinkTime = m_blinkTime + gameTime;
+            if (newBlinkTime > 2.0f)
             {
                 m_blinkTime = 0.0f;
             }
             else
             {
-                m_blinkTime = altimeScale;
+                m_blinkTime = newBlinkTime;
             }
 
             // Top level at academy or crew selection modes
@@ -600,11 +600,11 @@ namespace ProjectB
             // Cursor
             m_cursor.SetParentValues(InnerWindow);
             m_cursor.Update(runTime);
-            float max = MathUtil.Saturate(m_cursor.VelocityAvg.Length());
-            if (max > 0.1f)
+            float cursorSpeed = MathUtil.Saturate(m_cursor.VelocityAvg.Length());
+            if (cursorSpeed > 0.1f)
             {
                 Game.Sounds.PlaySound(m_writeSnd, 0, true);
-                Game.Sounds.SetVolume(m_writeSnd, max);
+                Game.Sounds.SetVolume(m_writeSnd, cursorSpeed);
             }
 
         }

@@ -129,22 +129,22 @@ namespace ProjectB
 
         public static void GenerateQuadrant(List<SectionType> map, int seedVal, int i, int j)
         {
-            int seedVal4 = i + j * MapSectionWidth;
-            int seedVal2 = seedVal4 + seedVal * 0xFF;
+            int quadIdx = i + j * MapSectionWidth;
+            int seedVal2 = quadIdx + seedVal * 0xFF;
             MathUtil.SeedChain sc = new MathUtil.SeedChain(seedVal2);
-            int seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            int islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
             // set island spawn loc
-            SetTypeOnQuad(map, seedVal4, seedVal3, SectionType.GeneratedIslandAlpha);
+            SetTypeOnQuad(map, quadIdx, islandStartIdx, SectionType.GeneratedIslandAlpha);
 
             // randomize each for for four types of islands
-            seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
-            SetTypeOnQuad(map, seedVal4, seedVal3, SectionType.GeneratedIslandBeta);
+            islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            SetTypeOnQuad(map, quadIdx, islandStartIdx, SectionType.GeneratedIslandBeta);
 
-            seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
-            SetTypeOnQuad(map, seedVal4, seedVal3, SectionType.GeneratedIslandNeutral);
+            islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            SetTypeOnQuad(map, quadIdx, islandStartIdx, SectionType.GeneratedIslandNeutral);
 
-            seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
-            SetTypeOnQuad(map, seedVal4, seedVal3, SectionType.GeneratedIslandDeserted);
+            islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            SetTypeOnQuad(map, quadIdx, islandStartIdx, SectionType.GeneratedIslandDeserted);
         }
 
         public static bool SetTypeOnQuad(List<SectionType> map, int quadIdx, int islandStartIdx, SectionType islandType)
@@ -164,22 +164,22 @@ namespace ProjectB
 
         public static void ActivateQuadrantFromPrebuilt(List<SectionType> map, List<SectionType> prebuilt, int seedVal, int i, int j)
         {
-            int seedVal4 = i + j * MapSectionWidth;
-            int seedVal2 = seedVal4 + seedVal * 0xFF;
+            int quadIdx = i + j * MapSectionWidth;
+            int seedVal2 = quadIdx + seedVal * 0xFF;
             MathUtil.SeedChain sc = new MathUtil.SeedChain(seedVal2);
-            int seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            int islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
             // set island spawn loc
-            ActiveTypeOnPrebuiltQuad(map, prebuilt, seedVal4, seedVal3, SectionType.GeneratedIslandAlpha);
+            ActiveTypeOnPrebuiltQuad(map, prebuilt, quadIdx, islandStartIdx, SectionType.GeneratedIslandAlpha);
 
             // randomize each for for four types of islands
-            seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
-            ActiveTypeOnPrebuiltQuad(map, prebuilt, seedVal4, seedVal3, SectionType.GeneratedIslandBeta);
+            islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            ActiveTypeOnPrebuiltQuad(map, prebuilt, quadIdx, islandStartIdx, SectionType.GeneratedIslandBeta);
 
-            seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
-            ActiveTypeOnPrebuiltQuad(map, prebuilt, seedVal4, seedVal3, SectionType.GeneratedIslandNeutral);
+            islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            ActiveTypeOnPrebuiltQuad(map, prebuilt, quadIdx, islandStartIdx, SectionType.GeneratedIslandNeutral);
 
-            seedVal3 = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
-            ActiveTypeOnPrebuiltQuad(map, prebuilt, seedVal4, seedVal3, SectionType.GeneratedIslandDeserted);
+            islandStartIdx = MathUtil.Rand(ref sc, 0, QuadrantWidth * QuadrantWidth - 1);
+            ActiveTypeOnPrebuiltQuad(map, prebuilt, quadIdx, islandStartIdx, SectionType.GeneratedIslandDeserted);
         }
 
         public static bool ActiveTypeOnPrebuiltQuad(List<SectionType> map, List<SectionType> prebuilt, int quadIdx, int islandStartIdx, SectionType islandType)

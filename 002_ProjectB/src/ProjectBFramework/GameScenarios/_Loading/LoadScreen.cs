@@ -24,7 +24,7 @@ namespace ProjectB
 			m_pulse = 0f;
 			m_cycle = 0.5f;
 			m_texFadeIn = game.Content.Load<Texture2D>("ui_blankwhite");
-			m_timeSinceFadeStart = game.RunTime.GameTime;
+			m_fadeStartTime = game.RunTime.GameTime;
 
 			FontGroup font = new FontGroup(new Handle<SpriteFont>("fnt_def"));
 			m_defaultFont = game.Content.Load<SpriteFont>("fnt_def");
@@ -55,7 +55,7 @@ namespace ProjectB
 		{
 
 			Game.GraphicsDeviceManager.SynchronizeWithVerticalRetrace = false;
-			m_timeSinceFadeStart = runTime.GameTime;
+			m_fadeStartTime = runTime.GameTime;
 
 			if (Game.Controller != null)
 			{
@@ -118,18 +118,18 @@ namespace ProjectB
 				DateTime currDate = DateTime.Now;
 
 				TimeSpan difference = currDate.Subtract(lastDate);
-				float difference_ms = (float)difference.TotalMilliseconds / 1000.0f;
+				float deltaSeconds = (float)difference.TotalMilliseconds / 1000.0f;
 
 				// if going slower than 100 ms... well this should not happen.
-				if (difference_ms > 0.1f)
+				if (deltaSeconds > 0.1f)
 				{
-					difference_ms = 0.1f;
+					deltaSeconds = 0.1f;
 				}
 
 				lastDate = currDate;
 
-				runTime.GameTime = runTime.GameTime + difference_ms;
-				runTime.Update(difference_ms);
+				runTime.GameTime = runTime.GameTime + deltaSeconds;
+				runTime.Update(deltaSeconds);
 
 				Update(runTime);
 				Draw(Game.Renderer, runTime);
@@ -316,7 +316,7 @@ namespace ProjectB
 
 			pos.X = 0.6f;
 
-			float fadeTime = (float)(runTime.GameTime - m_timeSinceFadeStart);
+			float fadeTime = (float)(runTime.GameTime - m_fadeStartTime);
 			float fadeAlpha = (2f - fadeTime) * 0.5f;
 			fadeAlpha = MathUtil.Saturate(fadeAlpha);
 			if (fadeAlpha > 0.001f)
@@ -403,7 +403,7 @@ namespace ProjectB
 		float m_pulse;
 		Texture2D m_texFadeIn;
 
-		double m_timeSinceFadeStart;
+		double m_fadeStartTime;
 
 		float m_startupMessageTime;
 		SpriteFont m_defaultFont;

@@ -159,7 +159,7 @@ namespace ProjectB
             for (int j = 0; j < 9; j++)
             {
                 int toffset = j * 9;
-                float type_offset = 0f;
+                float y_phase = 0f;
 
                 // Slow "wave" effect by moving start vert arround a 
                 // bit, do a triangle wave, 0,0,1,1,0,0,1,1
@@ -175,9 +175,9 @@ namespace ProjectB
                 for (int i = 0; i < 9; i++)
                 {
                     // Interpolate along the anchor lines to get the initial position
-                    float ln = 1f - type_offset;
-                    Vector3 alongX1 = cloth.AnchorPoints[0] * ln + cloth.AnchorPoints[1] * type_offset;
-                    Vector3 alongX2 = cloth.AnchorPoints[2] * ln + cloth.AnchorPoints[3] * type_offset;
+                    float ln = 1f - y_phase;
+                    Vector3 alongX1 = cloth.AnchorPoints[0] * ln + cloth.AnchorPoints[1] * y_phase;
+                    Vector3 alongX2 = cloth.AnchorPoints[2] * ln + cloth.AnchorPoints[3] * y_phase;
 
                     Vector3 beginVec = new Vector3(
                         (alongX1.X * zDiv_force + alongX2.X * zDiv),
@@ -185,7 +185,7 @@ namespace ProjectB
                         (alongX1.Z * zDiv_force + alongX2.Z * zDiv));
 
                     // Create a folding mul factor for Y -- fake wave effect
-                    float smallZoneYFold = (type_offset - 0.5f) * 2f;
+                    float smallZoneYFold = (y_phase - 0.5f) * 2f;
                     float folding2 = 1f - smallZoneYFold * smallZoneYFold;
 
                     // Normalize around -1 to 1
@@ -207,7 +207,7 @@ namespace ProjectB
                                 newOffsetTz.Z * phase * (1f + smallZoneYFold * smallZoneYFold) * folding1_force);
 
                     // Increase Y offset by quad size
-                    type_offset += size;
+                    y_phase += size;
                 }
 
                 // Increase x offset by quad size

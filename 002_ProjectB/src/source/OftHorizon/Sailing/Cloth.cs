@@ -190,15 +190,15 @@ namespace ProjectB {
 
         public void CalculateCameraDistance(Vector3 worldPos, Vector3 worldDir)
         {
-            int parity = MaxDist;
+            int cameraDistance = MaxDist;
             if (Active)
             {
                 Vector3 toPos = ParentSpatial.Position + (worldDir * 20.0f) - worldPos;
                 float dist;
                 Vector3.Dot(ref worldDir, ref toPos, out dist);
-                if (dist > 0) parity = (int)(toPos.LengthSquared() * 100);
+                if (dist > 0) cameraDistance = (int)(toPos.LengthSquared() * 100);
             }
-            m_cameraDistance = parity;
+            m_cameraDistance = cameraDistance;
         }
 
         static private Vector3[] TempTangents = new Vector3[Cloth.CHUNKVERTCOUNT];

@@ -101,17 +101,17 @@ namespace ProjectB
 
             if (ship.State == ShipState.Normal)
             {
-                Single dist = MathUtil.Saturate(ship.SetSpeedPercent);
+                Single sailSetting = MathUtil.Saturate(ship.SetSpeedPercent);
 
-                if (dist > 0.00001f && dist < 0.99999f)
+                if (sailSetting > 0.00001f && sailSetting < 0.99999f)
                 {
-                    dist = dist * 0.65f + 0.2f;
+                    sailSetting = sailSetting * 0.65f + 0.2f;
                 }
 
-                dist = 1.0f - dist;
-                dist = 1.0f - dist * dist;
+                sailSetting = 1.0f - sailSetting;
+                sailSetting = 1.0f - sailSetting * sailSetting;
 
-                Single targetFold = 4.0f - dist * 3.0f;
+                Single targetFold = 4.0f - sailSetting * 3.0f;
 
                 ship.ClothFold = MathUtil.Lerp(game.RunTime.FrameTime * 8.0f, ship.ClothFold, targetFold);
             }
@@ -150,9 +150,9 @@ namespace ProjectB
             {
                 WorldLocation wl = player.Location;
 
-                Vector3 castVel = wl.RelativePositionWrap(player.Targeting.Foe.Location);
+                Vector3 toFoe = wl.RelativePositionWrap(player.Targeting.Foe.Location);
 
-                distFoe = castVel.Length();
+                distFoe = toFoe.Length();
             }
 
             Targetable friend = player.Targeting.Friend;

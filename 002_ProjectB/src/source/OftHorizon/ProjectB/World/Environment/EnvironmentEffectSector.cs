@@ -58,14 +58,14 @@ namespace ProjectB
 			float overhaze = haze * 0.5f + 0.5f;
 			Vector3 worldPos = world.WorldOffset.PositionInSection;
 			
-			const float invPerSecond = 1.0f / 1500.0f;
+			const float invFadeDistance = 1.0f / 1500.0f;
 
 			for (int i = 0; i < SpatialCount; i++)
 			{
 				if (m_lastUpdate[i] > CloudRefreshTime)
 				{
 					var distToWorld = (worldPos - m_spatials[i].Position).Length();
-					var distToWorldDec = MathUtil.Saturate(distToWorld * invPerSecond);
+					var distToWorldDec = MathUtil.Saturate(distToWorld * invFadeDistance);
 					distToWorldDec *= distToWorldDec;
 					var fDec = haze * distToWorldDec + overhaze * (1 - distToWorldDec);
 
