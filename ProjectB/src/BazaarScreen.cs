@@ -91,14 +91,14 @@ namespace ProjectB
 
     Vector2 ItemListScale = new Vector2(0.2f, 0.1f);
 
-    List<ScreenText> m_tradeItemListText = new List<ScreenText>((int)8);
-    List<ScreenText> m_tradeTradeInPriceList = new List<ScreenText>((int)8);
-    List<ScreenText> m_tradePurchsePriceList = new List<ScreenText>((int)8);
+    List<ScreenText> m_tradeItemListText = new List<ScreenText>(8);
+    List<ScreenText> m_tradeTradeInPriceList = new List<ScreenText>(8);
+    List<ScreenText> m_tradePurchsePriceList = new List<ScreenText>(8);
 
-    List<ScreenText> m_itemInStorageListL = new List<ScreenText>((int)8);
-    List<ScreenText> m_itemInStorageListR = new List<ScreenText>((int)8);
-    List<Color> m_tradeTradeInPriceListColor = new List<Color>((int)8);
-    List<Color> m_tradePurchsePriceListColor = new List<Color>((int)8);
+    List<ScreenText> m_itemInStorageListL = new List<ScreenText>(8);
+    List<ScreenText> m_itemInStorageListR = new List<ScreenText>(8);
+    List<Color> m_tradeTradeInPriceListColor = new List<Color>(8);
+    List<Color> m_tradePurchsePriceListColor = new List<Color>(8);
 
     InfoMode m_infoState;
     InfoMode m_infoStateSelect = InfoMode.SellMap;
@@ -261,7 +261,7 @@ namespace ProjectB
         m_tradePurchsePriceList.Add(newST);
       }
 
-      for(int i = 0; i < (int)8; ++i)
+      for(int i = 0; i < 8; ++i)
       {
         m_tradeTextAll.Add(m_tradeTradeInPriceList[i]);
         m_tradeTextAll.Add(m_itemInStorageListL[i]);
@@ -422,7 +422,7 @@ namespace ProjectB
 
       float deltaTime = runTime.FrameTime;
 
-      float scaleInSpd = ((float)runTime.FrameTime * 7f);
+      float scaleInSpd = (runTime.FrameTime * 7f);
 
       if(m_scaleIn + scaleInSpd < 1)
       {
@@ -583,7 +583,7 @@ namespace ProjectB
         {
           if(m_infoState == InfoMode.SellMap && SaleEnabled)
           {
-            Game.World.Player.Character.Credit += (int)deltaCredit;
+            Game.World.Player.Character.Credit += deltaCredit;
             Game.World.CurrentSector.Town.MapDiscoveryCount = discoveriesCount;
 
             m_infoConfirmSale = false;
@@ -664,7 +664,7 @@ namespace ProjectB
               m_infoDescText.Text.Append("Not much here, so I can only give you ");
             }
 
-            m_infoDescText.Text.Append((int)deltaCredit);
+            m_infoDescText.Text.Append(deltaCredit);
             m_infoDescText.Text.Append("c.");
 
             m_infoConfirmText.Tint = m_selectColor;
@@ -673,7 +673,7 @@ namespace ProjectB
             else
             {
               m_infoConfirmText.Text.Append("Sell map data for ");
-              m_infoConfirmText.Text.Append((int)deltaCredit);
+              m_infoConfirmText.Text.Append(deltaCredit);
               m_infoConfirmText.Text.Append("c?");
             }
           }

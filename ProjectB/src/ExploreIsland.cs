@@ -210,7 +210,7 @@ namespace ProjectB
         }
         static int TimesExploreMaxInt = 50;
         static float TimesExploreMax = (float)TimesExploreMaxInt;
-        static float TimesExploreMaxInv = 1.0f / (float)TimesExploreMax;
+        static float TimesExploreMaxInv = 1.0f / TimesExploreMax;
         static float ExploreExhaustion(Town town)
         {
             int timesExplored = town.TimesExplored;

@@ -257,13 +257,13 @@ namespace ProjectB
             glow *= glow;
             glow = (1 + glow) * 0.5f;
 
-            this.m_skySun.Spatial.Scale = new Vector3((float)MathUtil.Lerp(ft,
+            this.m_skySun.Spatial.Scale = new Vector3(MathUtil.Lerp(ft,
                 m_skySun.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 2));
 
-            this.m_skySun2.Spatial.Scale = new Vector3(glow * (float)MathUtil.Lerp(ft,
+            this.m_skySun2.Spatial.Scale = new Vector3(glow * MathUtil.Lerp(ft,
                 this.m_skySun2.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 5));
 
-            this.m_skySun3.Spatial.Scale = new Vector3(glow * (float)MathUtil.Lerp(ft,
+            this.m_skySun3.Spatial.Scale = new Vector3(glow * MathUtil.Lerp(ft,
                 this.m_skySun3.Spatial.Scale.X, MathUtil.Lerp(MathUtil.Rand(0f, 1f), SunScale1, SunScale2) * 100));
 
             Vector3 moonPos = moonDir * SunDistance * 0.33f;
@@ -579,7 +579,7 @@ namespace ProjectB
                 animPercent = animPercent * animPercent *
                     MathUtil.Saturate(panMul);
 
-                m_panAngle = MathUtil.Lerp(frameTime * animPercent, m_panAngle, (float)(0));
+                m_panAngle = MathUtil.Lerp(frameTime * animPercent, m_panAngle, 0f);
                 m_timeSinceCameraMove += frameTime;
             }
 
@@ -737,8 +737,8 @@ namespace ProjectB
                 MathUtil.Normalize(ref relPos);
                 relPos *= 30;
                 relPos.Z = 30;
-                relPos.X += MathUtil.Sin((float)Game.RunTime.GameTime * 1.2f) * 0.1f;
-                relPos.X += MathUtil.Cos((float)Game.RunTime.GameTime * 1.1f) * 0.1f;
+                relPos.X += MathUtil.Sin(Game.RunTime.GameTime * 1.2f) * 0.1f;
+                relPos.X += MathUtil.Cos(Game.RunTime.GameTime * 1.1f) * 0.1f;
                 flatDir = pos - relPos;
                 MathUtil.Normalize(ref flatDir);
                 shipRot = Quaternion.Identity;

@@ -11,7 +11,7 @@ namespace ProjectB
 
         public GlobalID(int networkID, TargetableFlag flag, int instanceID) 
         {
-            m_globalID = (int)(((int)flag) | networkID | (instanceID << InstanceShift));
+            m_globalID = ((int)flag) | networkID | (instanceID << InstanceShift);
         }
 
         public GlobalID(int id) 
