@@ -153,8 +153,8 @@ namespace ProjectB
             }
             FontGroup font = Palette.Font;
             m_allText = new List<ScreenText>(TextLines * 4);
-            m_gamerTagText = new List<ScreenText>(6);
-            m_captainNameText = new List<ScreenText>(6);
+            m_gamerTagText = new List<ScreenText>(TextLines);
+            m_captainNameText = new List<ScreenText>(TextLines);
             for(int i=0; i<TextLines; i++)
             {
                 ScreenText captainName = new ScreenText(font){Position = position};
@@ -164,14 +164,14 @@ namespace ProjectB
                 m_gamerTagText.Add(gamerTag);
                 m_allText.Add(gamerTag);
             }
-            m_messageText1 = new List<ScreenText>(6);
+            m_messageText1 = new List<ScreenText>(TextLines);
             for (int i = 0; i<TextLines; i++)
             {
                 ScreenText message = new ScreenText(font){Position = position};
                 m_messageText1.Add(message);
                 m_allText.Add(message);
             }
-            m_messageText2 = new List<ScreenText>(6);
+            m_messageText2 = new List<ScreenText>(TextLines);
             for (int i = 0; i < TextLines; i++)
             {
                 ScreenText message = new ScreenText(font) { Position = position };
@@ -420,7 +420,7 @@ namespace ProjectB
 
             // process log
             float alpha = 1.0f;
-            float deltaAlpha = 1.0f/6.0f;
+            float deltaAlpha = 1.0f / TextLines;
             DateTime runTimeHost = runTime.HostTime;
             int logOffset = m_chatLogOffset;
             int logline = 0;

@@ -30,9 +30,9 @@ namespace ProjectB
 
         public ClothProcessor()
         {
-            m_tempPositions = new Vector3[81];
-            m_tempNorms = new Vector3[81];
-            m_tempOffsets = new Vector3[9];
+            m_tempPositions = new Vector3[Cloth.CHUNKVERTCOUNT];
+            m_tempNorms = new Vector3[Cloth.CHUNKVERTCOUNT];
+            m_tempOffsets = new Vector3[Cloth.CHUNKVERTWIDTH];
             UpdateEvent = null;
         }
 

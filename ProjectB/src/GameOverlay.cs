@@ -826,14 +826,14 @@ namespace ProjectB
 
             
 
-            m_spellList = new List<ScreenText>(8);
-            m_spellListIcon = new List<ScreenSprite>(8);
+            m_spellList = new List<ScreenText>(SpellListCount);
+            m_spellListIcon = new List<ScreenSprite>(SpellListCount);
 
             // text
             Vector2 listIconPos = new Vector2(0.85f, 0.2f);
-            Vector2 spellListGap = new Vector2(0f, (1f - listIconPos.Y * 2f) / 8f);
+            Vector2 spellListGap = new Vector2(0f, (1f - listIconPos.Y * 2f) / SpellListCount);
             Vector2 spellListTextScale = new Vector2(0.4f, 0.06f);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SpellListCount; i++)
             {
                 ScreenText crew = new ScreenText(yellowFont);
                 crew.Scale = spellListTextScale;
@@ -848,7 +848,7 @@ namespace ProjectB
             // icon
             spellIconScale *= 0.5f;
             listIconPos += new Vector2(spellIconScale.X, 0f);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SpellListCount; i++)
             {
                 overlaySprite = new ScreenSprite(new Handle<Texture2D>("tl_white"));
                 overlaySprite.Position = listIconPos + spellListGap * i;
@@ -1288,7 +1288,7 @@ namespace ProjectB
             }
 
             int section = 0;
-            for ( ; startingMove < caster.SpellsKnown.Count && section < 8; section++, startingMove++)
+            for ( ; startingMove < caster.SpellsKnown.Count && section < SpellListCount; section++, startingMove++)
             {
                 Spell testSpell = spellManager.Spell(caster.SpellsKnown[startingMove]);
 
@@ -1318,7 +1318,7 @@ namespace ProjectB
             }
             startingMove = MathUtil.Max(startingMove - caster.SpellsKnown.Count, 0);
 
-            for (int unknown = startingMove; unknown < caster.SpellsUnknown.Count && section < 8; section++, unknown++)
+            for (int unknown = startingMove; unknown < caster.SpellsUnknown.Count && section < SpellListCount; section++, unknown++)
             {
                 Spell testSpell = spellManager.Spell(caster.SpellsUnknown[unknown]);
 
@@ -1371,7 +1371,7 @@ namespace ProjectB
             m_cursor.Parent = m_spellInner;
             m_cursor.Cull = false;
             m_cursor.Texture = CursorEdit;
-            for (; section < 8; section++)
+            for (; section < SpellListCount; section++)
             {
                 m_spellList[section].Text.Length = 0;
                 m_spellListIcon[section].Cull = true;
@@ -1401,10 +1401,10 @@ namespace ProjectB
                 }
             }
 
-            castAbilitySelected = MathUtil.Clamp(castAbilitySelected, 0, 8 - 1);
+            castAbilitySelected = MathUtil.Clamp(castAbilitySelected, 0, SpellCaster.MaxSpellSlots - 1);
             m_activeSpellSelected = castAbilitySelected;
             bool selectedSlotIsFull = true;
-            for (int slot = 0; slot < 8; slot++)
+            for (int slot = 0; slot < SpellCaster.MaxSpellSlots; slot++)
             {
                 if (caster.SpellsActive[slot].Filled)
                 {
@@ -1860,11 +1860,11 @@ namespace ProjectB
 				for (; displayIndex < CrewListCount; displayIndex++, crewIndex++)
 				{
 					m_crewList[displayIndex].Text.Length = 0;
-					if (crewIndex < 40)
+					if (crewIndex < Character.MaxCrew)
 					{
 						m_crewList[displayIndex].Text.Append("Open " + crewIndex);
 					}
-					else if ( crewIndex == 40 )
+					else if ( crewIndex == Character.MaxCrew )
 					{
 						m_crewList[displayIndex].Text.Append("Roster Full -");
 					}

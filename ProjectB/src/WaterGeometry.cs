@@ -23,7 +23,7 @@ namespace ProjectB
 		private const int CHUNKTRIANGLELODCOUNT =	(1280 * 2);
 		private const int CHUNKINDEXLODCOUNT =   	(CHUNKTRIANGLELODCOUNT * 3);
 		
-		private const float CHUNKWIDTHF = 			(64 * 3);	private const float CHUNKWIDTHFINV = 1f/CHUNKWIDTHF;
+		private const float CHUNKWIDTHF = 			(CHUNKWIDTH * 3);	private const float CHUNKWIDTHFINV = 1f/CHUNKWIDTHF;
 		private const float CHUNKWIDTHHF = 			(CHUNKWIDTHF / 2);
 		
 		private WaterChunk[] m_chunkGrid;

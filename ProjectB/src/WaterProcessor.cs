@@ -80,7 +80,7 @@ namespace ProjectB
             {
                 m_jobs[i] = new WaterUpdateJob();
 
-                Int32 maxVertCount = 4225;
+                Int32 maxVertCount = WaterSystem.WATERVERTCOUNT;
 
                 m_jobs[i].m_vertsToUpdate = new VertToUpdate[maxVertCount];
                 m_jobs[i].m_vertsToDefault = new VertToUpdate[maxVertCount];
