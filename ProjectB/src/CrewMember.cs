@@ -179,7 +179,7 @@ namespace ProjectB
             Guile = 10;
 
             Morale = 0.0f; // no bonus
-            Health = 100.0f;
+            Health = MaxHealth;
         }
 
         public CrewMember(BinaryReader br)
@@ -305,7 +305,7 @@ namespace ProjectB
         public float ChangeHealth(float amount)
         {
             float newHealth = Health + amount;
-            newHealth = MathUtil.Clamp(newHealth, 0.0f, 100.0f);
+            newHealth = MathUtil.Clamp(newHealth, 0.0f, MaxHealth);
 
             float overage = newHealth - Health;
 

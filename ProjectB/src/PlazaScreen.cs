@@ -409,7 +409,7 @@ namespace ProjectB
             m_spellListIcon = new List<ScreenSprite>(SpellListCount);
 
             Vector2 ListTextLeft = new Vector2(0.5f, 0.2f);
-            Vector2 ListTextDistance = new Vector2(0.0f, (1.0f - ListTextLeft.Y * 2.0f) / 8.0f);
+            Vector2 ListTextDistance = new Vector2(0.0f, (1.0f - ListTextLeft.Y * 2.0f) / SpellListCount);
             for (int i = 0; i < SpellListCount; ++i)
             {
                 text = new ScreenText(textFont);
@@ -1144,7 +1144,7 @@ namespace ProjectB
             CrewHire selectedHire = m_crewHires[m_crewSelectedArea];
             bool hireAvailable = selectedHire.Initialized && !selectedHire.Hired;
 
-            bool maxCrew = character.CrewCount >= 40;
+            bool maxCrew = character.CrewCount >= Character.MaxCrew;
             hireAvailable &= !maxCrew;
 
             // Output

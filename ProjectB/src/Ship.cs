@@ -1152,7 +1152,7 @@ namespace ProjectB
                 if (NestTypes[nestIdx] == NestType.Cannon || NestTypes[nestIdx] == NestType.Bombard)
                 {
                     Vector3 nestPos = NestSpatials[nestIdx].Position;
-                    Vector3 offset = NestSpatials[nestIdx].Forward * MathUtil.Rand(30.0f, Ship.MaxCapsizeTime);
+                    Vector3 offset = NestSpatials[nestIdx].Forward * MathUtil.Rand(30.0f, 60.0f);
                     Vector3 randDir = new Vector3(MathUtil.Rand(-5f, 5f), MathUtil.Rand(-5f, 5f), 0.0f);
 
                     Vector3 whiffPos = nestPos + offset + randDir;
@@ -1243,8 +1243,8 @@ namespace ProjectB
 
                 if (capsize)
                 {
-                    m_capSizeRoll = Quaternion.Lerp(MathUtil.BackHalfRoll, MathUtil.FrontHalfRoll, MathUtil.Rand(Ship.FoldMultiplierInv, 0.2f) * MathUtil.RandSign());
-                    m_capSizeRoll *= Quaternion.Lerp(MathUtil.LeftHalfRoll, MathUtil.RightHalfRoll, MathUtil.Rand(Ship.FoldMultiplierInv, 0.2f) * MathUtil.RandSign());
+                    m_capSizeRoll = Quaternion.Lerp(MathUtil.BackHalfRoll, MathUtil.FrontHalfRoll, MathUtil.Rand(0.1f, 0.2f) * MathUtil.RandSign());
+                    m_capSizeRoll *= Quaternion.Lerp(MathUtil.LeftHalfRoll, MathUtil.RightHalfRoll, MathUtil.Rand(0.1f, 0.2f) * MathUtil.RandSign());
 
                     State = ShipState.CapSized;
 
