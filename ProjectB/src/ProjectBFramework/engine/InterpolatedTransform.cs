@@ -111,12 +111,12 @@ namespace ProjectB
             // Update our lerp time toward the goal
             float frametime = runTime.FrameTime;
 
-            float lerpSpeed = m_curUpdateTime + frametime;
-            m_curUpdateTime = lerpSpeed;
+            float timeSinceUpdate = m_curUpdateTime + frametime;
+            m_curUpdateTime = timeSinceUpdate;
 
             // Get the percent time between updates.
-            float delta = m_lastUpdateTime;
-            float ratio = MathUtil.Clamp(lerpSpeed / delta, 0f, 2f);
+            float updateInterval = m_lastUpdateTime;
+            float ratio = MathUtil.Clamp(timeSinceUpdate / updateInterval, 0f, 2f);
 
             // Project our position forward to "now"
             // half becuase we are not predicting -into the future-
@@ -133,7 +133,7 @@ namespace ProjectB
             // Furthermore, this end result is better than somethign like dead reckoning
             // as it interpolates into short term future predictions, and corrects for
             // where the real velocity _should_ be think (applying after things)
-            predictedFwd.PositionInSection += Velocity * lerpSpeed + 0.5f * Accel * lerpSpeed * lerpSpeed;
+            predictedFwd.PositionInSection += Velocity * timeSinceUpdate + 0.5f * Accel * timeSinceUpdate * timeSinceUpdate;
             
             // Now, this move to "now" using half, but we actually need to correct for the major overshoot
             // from the prediction, so project forwards again a little
