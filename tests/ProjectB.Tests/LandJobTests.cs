@@ -69,7 +69,7 @@ namespace ProjectB.Tests
             }
             Assert.Equal(ShipState.Exploring, Game.World.Player.Ship.State);
             object island = TownJobTests.Field(Game.Scenarios.QuestOverlay, "m_exploreIsland");
-            Assert.NotEmpty((System.Collections.ICollection)island.GetType().GetField("m_allowableMoves").GetValue(island));
+            Assert.NotEmpty(Public<System.Collections.ICollection>(island, "m_allowableMoves"));
             return island;
         }
 
@@ -103,7 +103,7 @@ namespace ProjectB.Tests
                 m_harness.Press(Keys.Enter);
             }
 
-            Assert.True((int)island.GetType().GetField("CurrentLogLineCount").GetValue(island) > 0);
+            Assert.True(Public<int>(island, "CurrentLogLineCount") > 0);
             Assert.True(town.TimesExplored > explored);
             Leave();
         }
