@@ -229,9 +229,9 @@ namespace ProjectB
 				try
 				{
 					m_sessions = NetworkSession.EndFind(m_sessionSearching);
-					m_sessionSearching = null;
 				}
 				catch {}// session end exception
+				m_sessionSearching = null;
 			}
 			else if(null != m_sessionJoin && m_sessionJoin.IsCompleted)
 			{
