@@ -13,7 +13,7 @@ namespace ProjectB
     public class GameSettings
     {
         // Do not modify, increment the version number if you need to make any changes to the save file
-        const Int32 CurrentVersion = 0;
+        const Int32 CurrentVersion = 1;
         const Int32 SPECIALTESTNUMBER = 1337;
         public GameSettings()
         {
@@ -66,6 +66,13 @@ namespace ProjectB
                 bw.Write(CameraForwardLock);
                 bw.Write(ShowHelpText);
                 bw.Write(ShowMetaText);
+                bw.Write(FlipSpellAndActionKeys);
+                bw.Write(ShowMessages);
+                bw.Write(ShowXPGainMessages);
+                bw.Write(ShowSpellMessages);
+                bw.Write(ShowShipStatus);
+                bw.Write(ShowAreaIcons);
+                bw.Write((Int32)SpellCasterUI);
                 bw.Write(SPECIALTESTNUMBER);
             }
             catch { } // we don't care much about reporting inability to write PlayerSettings
@@ -87,6 +94,16 @@ namespace ProjectB
                 CameraForwardLock = br.ReadBoolean();
                 ShowHelpText = br.ReadBoolean();
                 ShowMetaText = br.ReadBoolean();
+                if (versionNumber >= 1)
+                {
+                    FlipSpellAndActionKeys = br.ReadBoolean();
+                    ShowMessages = br.ReadBoolean();
+                    ShowXPGainMessages = br.ReadBoolean();
+                    ShowSpellMessages = br.ReadBoolean();
+                    ShowShipStatus = br.ReadBoolean();
+                    ShowAreaIcons = br.ReadBoolean();
+                    SpellCasterUI = (SpellCasterUIType)br.ReadInt32();
+                }
 
                 int endNumber = br.ReadInt32();
             }

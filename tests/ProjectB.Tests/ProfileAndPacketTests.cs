@@ -45,7 +45,8 @@ namespace ProjectB.Tests
         public void ProfileWithACaptainIsSavedAndLoadedBackEqual()
         {
             SaveFileManager saves = OpenDevice(PlayerIndex.Two);
-            GameSettings settings = new GameSettings { MusicVolume = 0.2f, InvertController = true, ShowHelpText = false };
+            GameSettings settings = new GameSettings { MusicVolume = 0.2f, InvertController = true, ShowHelpText = false,
+                ShowMessages = false, FlipSpellAndActionKeys = true, SpellCasterUI = SpellCasterUIType.Pro };
             ProfileData profile = new ProfileData();
             profile.SetDefault();
             Character captain = new Character(Guild.Merchant, "Captain Ada", Faction.Beta);
@@ -75,6 +76,9 @@ namespace ProjectB.Tests
             Assert.Equal(captain.CrewNames, back.CrewNames);
             Assert.Contains(SpellType.Heal, back.SpellCaster.SpellsKnown);
             Assert.Equal(0.2f, loadedSettings.MusicVolume);
+            Assert.False(loadedSettings.ShowMessages);
+            Assert.True(loadedSettings.FlipSpellAndActionKeys);
+            Assert.Equal(SpellCasterUIType.Pro, loadedSettings.SpellCasterUI);
             Assert.Equal(Bytes(settings, profile), Bytes(loadedSettings, loaded));
         }
 
